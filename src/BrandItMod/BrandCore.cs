@@ -26,6 +26,10 @@ using Il2CppScheduleOne.Product.Packaging;
 using Object = UnityEngine.Object;
 using UnityEngine;
 
+[assembly: MelonInfo(typeof(BrandItMod.BrandCore), "Brand It", "1.0.0", "Nightjar Works")]
+[assembly: MelonGame("TVGS", "Schedule I")]
+[assembly: MelonOptionalDependencies("S1API")]
+
 // Brand It. Dan's and Handy Hank's both stock a brand studio: create your own brand, print a label
 // for your jars and your baggies, and see how well it's known. Branded product sells for more,
 // and fans ask for it by name.

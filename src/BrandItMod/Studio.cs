@@ -16,6 +16,7 @@ using System.Text;
 using UnityEngine;
 using ZenroLix;
 using ElleFen;
+using Ui = ZenroLix.Ui;
 using Il2CppScheduleOne;
 using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.ItemFramework;
@@ -643,7 +644,7 @@ namespace BrandItMod
                     // Swatches are 25 units wide and 28.4 units apart, so they fit in one line
                     // beside the row label.
                     Rect r = R(x + 124 + j * 28.4f, cy + 2, 25, 25);
-                    Ui.Fill(r, C(Palette.All[j].Pal));
+                    Ui.Fill(r, C(Palette.All[j].Item2));
                     if (j == idx) Ui.Frame(r, Color.white, Mathf.Max(1f, 3f * _s));
                     else if (Ui.Hover(r)) Ui.Frame(r, new Color(1, 1, 1, 0.5f), Mathf.Max(1f, 1.5f * _s));
                     if (Ui.Click(r))
@@ -860,7 +861,7 @@ namespace BrandItMod
             return given;
         }
 
-        public static void Label(Packs.Made m, int n)
+        internal static void Label(Packs.Made m, int n)
         {
             // A request for zero or fewer packs does nothing.
             if (n <= 0) return;
@@ -889,7 +890,7 @@ namespace BrandItMod
             catch (Exception e) { Kit.Log?.Warning("Brand It: labelling (" + e.Message + ")."); }
         }
 
-        public static void Buy(Packs.Made m, int n)
+        internal static void Buy(Packs.Made m, int n)
         {
             try
             {
@@ -928,13 +929,13 @@ namespace BrandItMod
             float sx = x + 324;
             Label(sx, y, 560, 44, Brand.DisplayName ?? "Your brand (no name yet)", 30, Color.white);
             // The bonus is stored as a fraction and shown as a percentage, so 0.1 shows as "+10%".
-            Label(sx, y + 44, 560, 30, $"{levels[lvl].Name}: +{levels[lvl].Bonus * 100f:0}% on branded sales", 19, Gold);
+            Label(sx, y + 44, 560, 30, $"{levels[lvl].Name}: +{levels[lvl].Rate * 100f:0}% on branded sales", 19, Gold);
 
             // The progress bar is drawn only below the top level; the top level gets a closing
             // line instead.
             if (lvl < levels.Length - 1)
             {
-                long need = levels[lvl].Units, next = levels[lvl + 1].Units;
+                long need = levels[lvl].Need, next = levels[lvl + 1].Need;
                 // Measures progress from the current level's threshold to the next one's. For
                 // example, with thresholds of 100 and 500 and 300 sold, the bar is half full.
                 // Math.Max(1, …) avoids dividing by zero when two thresholds are equal.
@@ -965,8 +966,8 @@ namespace BrandItMod
                 // drawn brighter.
                 Ui.Fill(R(x, cy, 620, 34), i == lvl ? new Color(0.25f, 0.17f, 0.07f) : Row);
                 Label(x + 14, cy, 300, 34, levels[i].Name, 16, i <= lvl ? Color.white : Sub);
-                Label(x + 300, cy, 160, 34, i == 0 ? "from the start" : $"{levels[i].Units:N0} units", 14, Sub, TextAnchor.MiddleLeft, false);
-                Label(x + 480, cy, 120, 34, $"+{levels[i].Bonus * 100f:0}%", 16, i <= lvl ? Gold : Sub, TextAnchor.MiddleRight);
+                Label(x + 300, cy, 160, 34, i == 0 ? "from the start" : $"{levels[i].Need:N0} units", 14, Sub, TextAnchor.MiddleLeft, false);
+                Label(x + 480, cy, 120, 34, $"+{levels[i].Rate * 100f:0}%", 16, i <= lvl ? Gold : Sub, TextAnchor.MiddleRight);
             }
 
             // ----- fans

@@ -299,7 +299,7 @@ public static class Placement
         ShowGhost(pos, rot, blocked == null);
         if (blocked != null) { _hint = blocked; return; }
 
-        string snapHint = precise ? "    Free placement" : (spec.Kind == PlaceKind.Floor ? "    [Hold Left Alt] Place freely" : "");
+        string snapHint = precise ? "    Free placement" : (spec.Kind == PlaceKind.Ground ? "    [Hold Left Alt] Place freely" : "");
         _hint = "[Click] Place " + spec.Name + turnHint + snapHint;
         // Placing uses the same pos and rot that were fit-checked this frame.
         if (GameInput.GetButtonDown(GameInput.ButtonCode.PrimaryClick)) PlaceNow(spec, pos, rot);
