@@ -175,6 +175,14 @@ namespace BrandItMod
             catch { }
         }
 
+        // the game pays the popup's bonus lines with the contract, and ours is paid by Update, so
+        // the line added to this contract's popup is taken back out of its payment
+        public static void SubmitPrefix(Contract __instance, ref float bonusTotal)
+        {
+            var p = _pending;
+            if (p != null && p.Shown && p.Contract == __instance) bonusTotal = Mathf.Max(0f, bonusTotal - p.Amount);
+        }
+
         public static void Update()
         {
             var p = _pending;

@@ -620,6 +620,20 @@ namespace ElleFen
             Ui.Text(new Rect(r.x + pad, r.y, r.width - pad * 2, r.height), text, size, Color.white, TextAnchor.MiddleCenter, true, true);
         }
 
+        public static int _hintFrame = -1;
+        public static float _hintUsed;
+
+        /// <summary>
+        /// How far above the first hint of this frame the next one sits: 0 for the first, then the
+        /// heights of the ones after it added up, so each stands above the one before.
+        /// </summary>
+        public static float HintStack(float height)
+        {
+            if (_hintFrame != UnityEngine.Time.frameCount) { _hintFrame = UnityEngine.Time.frameCount; _hintUsed = 0f; return 0f; }
+            _hintUsed += height;
+            return _hintUsed;
+        }
+
         public static bool LoadingScreenUp()
         {
             // Checked at most once per frame, the same way as InGame. An exception counts as no
