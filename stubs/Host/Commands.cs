@@ -82,8 +82,16 @@ namespace Host
             Console.WriteLine("Main menu");
         }
 
+        // Each part of the game the player acts on adds its commands in a file of its own.
+        static partial void RegisterPlacing();
+        static partial void RegisterStudio();
+        static partial void RegisterDeals();
+        static partial void RegisterCoop();
+        static partial void RegisterKits();
+
         static void Register()
         {
+            RegisterPlacing(); RegisterStudio(); RegisterDeals(); RegisterCoop(); RegisterKits();
             On("frame", a => Frames(a.Length > 0 ? int.Parse(a[0]) : 1));
             On("wait", a => Frames((int)Math.Ceiling(F(a[0]) / FrameTime)));
             On("load", a => Load(a[0]));
@@ -138,7 +146,7 @@ namespace Host
             {
                 ItemInstance it = slots[i].ItemInstance;
                 string pack = (it as ProductItemInstance)?.PackagingID;
-                Console.WriteLine("Slot " + i + ": " + (it == null ? "empty" : it.ID + " x" + it.Quantity + (pack == null ? "" : " in " + pack) + " (" + it.Definition?.Name + ")"));
+                Console.WriteLine("Slot " + i + ": " + (it == null ? "empty" : it.ID + " x" + it.Quantity + (string.IsNullOrEmpty(pack) ? "" : " in " + pack) + " (" + it.Definition?.Name + ")"));
             }
         }
     }
