@@ -118,7 +118,7 @@ namespace Host
             On("cash", a => Console.WriteLine("Cash: $" + World.Cash.ToString("0.##", CultureInfo.InvariantCulture)));
             On("notes", a => { foreach (var n in World.Notifications) Console.WriteLine("Notification: " + n); });
             On("texts", a => { foreach (var (who, m) in World.Texts) Console.WriteLine("Text from " + who + ": " + m.text); });
-            On("screen", a => { foreach (GuiEntry e in Engine.LastGui) if (!string.IsNullOrEmpty(e.Text) || e.Kind == "picture") Console.WriteLine("Screen: " + e); });
+            On("screen", a => { foreach (GuiEntry e in Engine.LastGui) if (!string.IsNullOrEmpty(e.Text) || e.Kind == "picture" || !string.IsNullOrEmpty(e.TextureName)) Console.WriteLine("Screen: " + e); });
         }
 
         static void Equip(string id)
