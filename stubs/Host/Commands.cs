@@ -29,13 +29,14 @@ namespace Host
             if (at >= 0) Companion(at + 1 < args.Count ? int.Parse(args[at + 1]) : 3, args.Contains("--companion-dev"));
         }
 
-        /// <summary>Loads the companion mod's assembly and sets what it would read from its own settings.</summary>
+        /// <summary>Loads the companion mod's assembly and sets what it would read from its own settings and folder (a song).</summary>
         static void Companion(int level, bool dev)
         {
             Assembly a = Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, "EldeLio.Schedule2.dll"));
             Type api = a.GetType("HoldTheFort.FortifyApi");
             api.GetProperty("Level").SetValue(null, level);
             api.GetProperty("DevKeys").SetValue(null, dev);
+            ((System.Collections.IList)api.GetField("Songs").GetValue(null)).Add(("Song 1", AudioClip.Create("Song 1", 44100, 1, 44100, false)));
             Console.WriteLine("Companion loaded (level " + level + ")");
         }
 
