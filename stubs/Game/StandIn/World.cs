@@ -171,6 +171,7 @@ namespace StandIn
             lm.ActiveSaveInfo = new SaveInfo(savePath, slot, "Organisation", created);
             lm.LoadedGameFolderPath = savePath;
             lm.IsGameLoaded = true;
+            Cursor.lockState = CursorLockMode.Locked; Cursor.visible = false;   // first person: the cursor is locked until a menu frees it
             IsBuilt = true;
         }
 
@@ -206,6 +207,7 @@ namespace StandIn
             Customers.Clear();
             Property = null; Station = null; Press = null; Dealer = null;
             IsBuilt = false;
+            Cursor.lockState = CursorLockMode.None; Cursor.visible = true;      // the main menu's pointer
         }
 
         /// <summary>One frame of the world: NPCs walk, and saved items whose definitions have since been registered are put back.</summary>
