@@ -39,8 +39,8 @@ namespace Host
             Console.WriteLine("Companion loaded (level " + level + ")");
         }
 
-        /// <summary>The main menu: the game's start, before any save.</summary>
-        static void Menu() => World.Boot();
+        /// <summary>The main menu: the game's start, before any save; it runs (here one frame) before the player can load one.</summary>
+        static void Menu() { World.Boot(); Frame(); }
 
         static void Frame()
         {

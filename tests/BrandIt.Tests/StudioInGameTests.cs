@@ -48,7 +48,7 @@ namespace BrandIt.Tests
         }
 
         [Fact]
-        public void TheStudioIsPlacedSnappedTurnedOrFreeNowhereElseAndIsBackAfterReload()
+        public void TheStudioIsPlacedSnappedTurnedOrFreeNowhereElseAndIsBackAfterReloadAndInTheNextSession()
         {
             var run = new HostRun();
             string output = run.Run("load slot1; frame 5; buy Hank bi_studio 2; equip bi_studio; aim 0.37 0 2.11; frame 2; placed; screen; "
@@ -68,6 +68,7 @@ namespace BrandIt.Tests
             Assert.Contains("[Brand It] Put back 1 placed item(s).", output);
             Assert.Equal("Placed: bi_Placed_bi_studio at (0.25, 0, 2) facing 90\n", Printed(output.Substring(output.LastIndexOf("Loaded slot1")), "placed", "quit"));
             Assert.Contains("bi_studio", File.ReadAllText(Directory.GetFiles(Path.Combine(run.UserData, "BrandIt", "Saves"), "slot1_*.json").Single()));
+            Assert.Contains("Placed: bi_Placed_bi_studio at (0.25, 0, 2) facing 90", run.Run("load slot1; frame 2; placed"));   // and in the next session
         }
 
         [Fact]
