@@ -72,7 +72,7 @@ namespace BrandIt.Tests
         public void DealersSplitBrandedPacksBrandedAndBricksAreBrandedOnlyAtThePlayersPress()
         {
             string output = new HostRun().Run(Studio + "put 0 20 press; brick; collect press; put 1 20 press; brick npc; collect press; inv; "
-                + "put 0 1 dealer; split 0; split 0; put 1 1 dealer; split 2; put 5 1 packaging; put 4 20 product; station begin");
+                + "put 0 1 dealer; split 0; split 0; put 1 1 dealer; split 2; put 5 1 packaging; put 4 20 product; station begin; item wsb_brick");
             Assert.Contains("> brick\nPressed: OG Kush x1 in wsb_brick", output);
             Assert.Contains("> brick npc\nPressed: OG Kush x1 in brick", output);
             Assert.Contains("Slot 5: wsb_brick x1", output);
@@ -81,6 +81,8 @@ namespace BrandIt.Tests
             Assert.Contains("Dealer cash $0: OG Kush x3 in wsb_jar, OG Kush x5 in wsb_baggie, OG Kush x4 in jar", output);
             Assert.Contains("Station Mismatch, sign: Branded bricks are made at the brick press", output);
             Assert.Contains("[Begin off]\nStation: packaging ACME Brick x1, product Green Crack x20 (loose), output empty", output);
+            // the renderer draws nothing visible, so the drawn placeholder stands as the brick's icon
+            Assert.Contains("Item wsb_brick: ACME Brick, $20, icon bi_BrickPlaceholder", output);
         }
     }
 }

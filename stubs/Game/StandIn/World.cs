@@ -116,6 +116,7 @@ namespace StandIn
             Storable<StorableItemDefinition>("cuke", "Cuke", 2f, 20, EItemCategory.Consumable, new Color(0.3f, 0.7f, 0.3f), P("Can", 0.066f, 0.12f, 0.066f, 0f, 0.06f, 0f));
             Storable<StorableItemDefinition>("energydrink", "Energy Drink", 6f, 20, EItemCategory.Consumable, new Color(0.2f, 0.4f, 0.9f), P("Can", 0.066f, 0.12f, 0.066f, 0f, 0.06f, 0f));
 
+            brick.Icon = null; // the brick has no icon of its own: it is drawn from the model when shown
             var packs = new Il2CppReferenceArray<PackagingDefinition>(new[] { baggie, jar, brick });
             Product("ogkush", "OG Kush", 38f, new Color(0.35f, 0.6f, 0.25f), packs);
             Product("greencrack", "Green Crack", 43f, new Color(0.5f, 0.75f, 0.2f), packs);
