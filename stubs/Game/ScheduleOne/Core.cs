@@ -27,36 +27,8 @@ namespace Il2CppScheduleOne.DevUtilities
     }
 
     /// <summary>A component of the local player's: the local player's one is the instance.</summary>
-    public abstract class PlayerSingleton<T> : MonoBehaviour where T : PlayerSingleton<T>
-    {
-        static T s_instance;
-
-        public static T Instance => s_instance != null ? s_instance : null;
-        public static bool InstanceExists => s_instance != null;
-
-        internal override void Awake() { if (s_instance == null) s_instance = (T)this; }
-
-        internal override void OnDestroyed()
-        {
-            base.OnDestroyed();
-            if (ReferenceEquals(s_instance, this)) s_instance = null;
-        }
-    }
+    public abstract class PlayerSingleton<T> : Singleton<T> where T : PlayerSingleton<T> { }
 
     /// <summary>A networked singleton: one per session, in the game's scene.</summary>
-    public abstract class NetworkSingleton<T> : MonoBehaviour where T : NetworkSingleton<T>
-    {
-        static T s_instance;
-
-        public static T Instance => s_instance != null ? s_instance : null;
-        public static bool InstanceExists => s_instance != null;
-
-        internal override void Awake() { if (s_instance == null) s_instance = (T)this; }
-
-        internal override void OnDestroyed()
-        {
-            base.OnDestroyed();
-            if (ReferenceEquals(s_instance, this)) s_instance = null;
-        }
-    }
+    public abstract class NetworkSingleton<T> : Singleton<T> where T : NetworkSingleton<T> { }
 }
