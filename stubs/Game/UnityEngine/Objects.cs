@@ -297,8 +297,6 @@ namespace UnityEngine
         public Quaternion localRotation { get; set; } = Quaternion.identity;
         public Vector3 localScale { get; set; } = new Vector3(1f, 1f, 1f);
 
-        internal override Component CloneFor(GameObject owner) => base.CloneFor(owner);
-
         internal void CopyLocal(Transform t) { localPosition = t.localPosition; localRotation = t.localRotation; localScale = t.localScale; }
 
         internal void CopyPlace(Transform old)
