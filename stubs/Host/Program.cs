@@ -25,6 +25,16 @@ namespace Host
 
         public static int Main(string[] args)
         {
+            if (Start(args) == null) return 1;
+            string line;
+            while (!s_quit && (line = Console.In.ReadLine()) != null) Exec(line);
+            MelonPreferences.Save();
+            return 0;
+        }
+
+        /// <summary>The loader's start, as Main makes it: the mod loaded and initialised, the main menu up; null when the mod can't be loaded.</summary>
+        public static MelonMod Start(params string[] args)
+        {
             string userData = Path.Combine(Directory.GetCurrentDirectory(), "UserData");
             var options = new List<string>(args);
             for (int i = 0; i < options.Count; i++)
@@ -35,24 +45,23 @@ namespace Host
             Options(options);
 
             s_mod = LoadMod(Path.Combine(AppContext.BaseDirectory, "BrandIt.dll"));
-            if (s_mod == null) return 1;
+            if (s_mod == null) return null;
             s_mod.OnInitializeMelon();
             Register();
             Menu();
+            return s_mod;
+        }
 
-            string line;
-            while (!s_quit && (line = Console.In.ReadLine()) != null)
-            {
-                line = line.Trim();
-                if (line.Length == 0 || line.StartsWith("#")) continue;
-                Console.WriteLine("> " + line);
-                string[] words = Split(line);
-                if (!s_commands.TryGetValue(words[0], out var run)) { Console.WriteLine("Unknown command: " + words[0]); continue; }
-                try { run(words.Skip(1).ToArray()); }
-                catch (Exception e) { Console.WriteLine("Command failed: " + e.Message); }
-            }
-            MelonPreferences.Save();
-            return 0;
+        /// <summary>Runs one command line, as read from standard input.</summary>
+        public static void Exec(string line)
+        {
+            line = line.Trim();
+            if (line.Length == 0 || line.StartsWith("#")) return;
+            Console.WriteLine("> " + line);
+            string[] words = Split(line);
+            if (!s_commands.TryGetValue(words[0], out var run)) { Console.WriteLine("Unknown command: " + words[0]); return; }
+            try { run(words.Skip(1).ToArray()); }
+            catch (Exception e) { Console.WriteLine("Command failed: " + e.Message); }
         }
 
         /// <summary>Words split on spaces; a "quoted part" stays one word.</summary>
