@@ -59,7 +59,8 @@ namespace Il2CppScheduleOne.NPCs
         /// <summary>Where NPCs can stand: the walkable part of the map.</summary>
         public static Bounds WalkableArea = new Bounds(Vector3.zero, new Vector3(400f, 20f, 400f));
 
-        Vector3 _velocity;
+        /// <summary>The velocity the NPC's agent steers at.</summary>
+        internal Vector3 _velocity;
         public float WalkSpeed { get; set; } = 1.5f;
         public Vector3? Destination { get; private set; }
         public bool IsMoving => Destination.HasValue;
@@ -111,14 +112,14 @@ namespace Il2CppScheduleOne.NPCs
     {
         public NPC npc;
 
-        /// <summary>Feeds the NPC's velocity to its avatar's animator.</summary>
+        /// <summary>Feeds the velocity the NPC's agent steers at to its avatar's animator.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void UpdateMovementAnimation()
         {
             AvatarAnimation anim = npc != null && npc.Avatar != null ? npc.Avatar.Animation : null;
             NPCMovement mv = npc != null ? npc.Movement : null;
             if (anim == null || mv == null) return;
-            Vector3 v = mv.Velocity;
+            Vector3 v = mv._velocity;
             Vector3 local = npc.transform.InverseTransformDirection(v) / Mathf.Max(0.01f, mv.WalkSpeed);
             anim.SetMotion(v, true);
             anim.SetDirection(local.z);

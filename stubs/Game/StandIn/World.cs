@@ -1,6 +1,6 @@
 // Stand-in for the game's content and its main scene, for the console host: Boot makes what the
 // game holds from its start (the item registry with its items and models, input, the load
-// manager, the lobby), Build makes the world a save load builds (player, property, stations,
+// manager, the lobby, the render pipeline), Build makes the world a save load builds (player, property, stations,
 // customers and a dealer, shops, managers), Save keeps the player's cash and hotbar in the save
 // folder, and TearDown unloads the world. The rest lets the host act as the player, the NPCs and
 // the other side of a co-op session, through the game's own methods.
@@ -39,6 +39,8 @@ using Il2CppScheduleOne.Variables;
 using Il2CppScheduleOne.Weather;
 using Il2CppSteamworks;
 using UnityEngine;
+using UnityEngine.Rendering;
+using UnityEngine.Rendering.Universal;
 using Object = UnityEngine.Object;
 
 namespace StandIn
@@ -73,7 +75,7 @@ namespace StandIn
 
         // ---- the game's start ----------------------------------------------------------------
 
-        /// <summary>What the game holds from its start, kept across loads: registry and items, input, loading, lobby.</summary>
+        /// <summary>What the game holds from its start, kept across loads: registry and items, input, loading, lobby, render pipeline.</summary>
         public static void Boot()
         {
             if (s_game != null) return;
@@ -88,6 +90,11 @@ namespace StandIn
             s_prefabs.transform.SetParent(s_game.transform, false);
             s_prefabs.SetActive(false);
             RegisterItems();
+            // The render pipeline: its renderer's features, one of them the rain.
+            var renderer = new ScriptableRendererData();
+            foreach (string feature in new[] { "ScreenSpaceAmbientOcclusion", "RainDrops" })
+                renderer.rendererFeatures.Add(new ScriptableRendererFeature { name = feature });
+            GraphicsSettings.currentRenderPipeline = new UniversalRenderPipelineAsset { m_RendererDataList = new[] { renderer } };
         }
 
         static void RegisterItems()
@@ -171,6 +178,7 @@ namespace StandIn
             lm.ActiveSaveInfo = new SaveInfo(savePath, slot, "Organisation", created);
             lm.LoadedGameFolderPath = savePath;
             lm.IsGameLoaded = true;
+            Cursor.lockState = CursorLockMode.Locked; Cursor.visible = false;   // first person: the cursor is locked until a menu frees it
             IsBuilt = true;
         }
 
@@ -206,6 +214,7 @@ namespace StandIn
             Customers.Clear();
             Property = null; Station = null; Press = null; Dealer = null;
             IsBuilt = false;
+            Cursor.lockState = CursorLockMode.None; Cursor.visible = true;      // the main menu's pointer
         }
 
         /// <summary>One frame of the world: NPCs walk, and saved items whose definitions have since been registered are put back.</summary>
