@@ -83,7 +83,9 @@ namespace BrandIt.Tests
             ProductPackagingContentProfileRegistry.Register("othermod", "greencrack", "jar", jar);
             ProductPackagingContentProfileRegistry.Register("othermod", "greencrack", "wsb_jar", own);
             ProductPackagingContentProfileRegistry.Register("othermod", "ogkush", "vial", jar);
+            Engine.Step(2.1f);   // the pack pass runs at most every two seconds
             Packs.Update();
+            Engine.EndFrame();
             Assert.Same(jar, Look("Registrations", "ogkush", "wsb_jar"));
             Assert.Same(bag, Look("KindRegistrations", "weed", "wsb_baggie"));
             Assert.Same(own, Look("Registrations", "greencrack", "wsb_jar"));   // a twin's own look stays
