@@ -149,6 +149,7 @@ public static class Placement
         // The ghost is dropped too, so the next placing frame rebuilds it from the equipped spec.
         DestroyGhost();
         _hint = null;
+        _ignoredRefreshAt = 0f;   // the next fit check reads the new world's property bounds
     }
 
     /// <summary>
@@ -415,6 +416,7 @@ public static class Placement
     {
         // Uses the shorter UseReach. A use handler that returns true supplies its own hint;
         // otherwise the pickup hint is shown.
+        if (!PickupHold.MouseHeld()) _full = null;
         if (!Aim(cam, UseReach, player, out var hit)) return;
         var p = FindPlaced(hit.collider);
         if (p == null) return;
@@ -428,7 +430,14 @@ public static class Placement
         if (Kit.CanPickUp != null && !Kit.CanPickUp(p)) return;
         // PickupHold.Held decides, per object, when the hold counts as complete.
         if (PickupHold.Held(p.Go!)) PickUp(p);
+        // The full-pockets hint stays while the button is still held on that item.
+        else if (_full == p) _hint = "Your inventory is full";
     }
+
+    /// <summary>
+    /// The item a completed hold couldn't pick up because the pockets were full.
+    /// </summary>
+    public static Placed? _full;
 
     public static void PickUp(Placed p)
     {
@@ -437,7 +446,7 @@ public static class Placement
         if (inv == null || def == null) return;
         var inst = def.GetDefaultInstance(1);
         // A full inventory leaves the item in place and shows a hint instead.
-        if (!inv.CanItemFitInInventory(inst, 1)) { _hint = "Your inventory is full"; return; }
+        if (!inv.CanItemFitInInventory(inst, 1)) { _hint = "Your inventory is full"; _full = p; return; }
         inv.AddItemToInventory(inst);
         Remove(p);
     }

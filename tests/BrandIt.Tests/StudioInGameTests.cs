@@ -54,7 +54,7 @@ namespace BrandIt.Tests
             string output = run.Run("load slot1; frame 5; buy Hank bi_studio 2; equip bi_studio; aim 0.37 0 2.11; frame 2; placed; screen; "
                 + "press R; frame 2; placed; hold LeftAlt; frame 2; placed; screen; release LeftAlt; click; frame 2; placed; "
                 + "aim 0 1.5 4; frame 2; screen; click; frame 2; aim 0 10 0.1; frame 2; screen; click; frame 2; "
-                + "aim 0.3 0 1.2; frame 2; placed; screen; click; frame 2; inv; save; menu; load slot1; frame 5; placed");
+                + "aim 0.3 0 1.2; frame 2; placed; screen; click; frame 2; inv; save; menu; load slot1; frame 5; placed; equip bi_studio; aim 0 0 -2; frame 2; placed");
             Assert.Contains("Ghost at (0.25, 0, 2) facing 0 in GhostWhite", output);
             Assert.Contains("[Click] Place Brand Studio    [R] Rotate    [Hold Left Alt] Place freely", output);
             Assert.Contains("Ghost at (0.25, 0, 2) facing 90", output);
@@ -66,7 +66,8 @@ namespace BrandIt.Tests
             Assert.Contains("Doesn't fit here (hold Left Alt to fit it in closer)", output);
             Assert.Contains("bi_studio x1 (Brand Studio)", Printed(output, "inv", "save"));
             Assert.Contains("[Brand It] Put back 1 placed item(s).", output);
-            Assert.Equal("Placed: bi_Placed_bi_studio at (0.25, 0, 2) facing 90\n", Printed(output.Substring(output.LastIndexOf("Loaded slot1")), "placed", "quit"));
+            Assert.Equal("Placed: bi_Placed_bi_studio at (0.25, 0, 2) facing 90\n", Printed(output.Substring(output.LastIndexOf("Loaded slot1")), "placed", "equip bi_studio"));
+            Assert.Contains("Ghost at (0, 0, -2) facing 180 in GhostWhite", output);   // the old world's property bounds are gone
             Assert.Contains("bi_studio", File.ReadAllText(Directory.GetFiles(Path.Combine(run.UserData, "BrandIt", "Saves"), "slot1_*.json").Single()));
             Assert.Contains("Placed: bi_Placed_bi_studio at (0.25, 0, 2) facing 90", run.Run("load slot1; frame 2; placed"));   // and in the next session
         }
@@ -74,7 +75,7 @@ namespace BrandIt.Tests
         [Fact]
         public void LookingAtThePlacedStudioOffersItOpensItAndAHeldRightClickPicksItUpOrSaysThePocketsAreFull()
         {
-            string hold = "mousedown right; " + string.Concat(Enumerable.Repeat("frame; screen; ", 20)) + "mouseup right; ";
+            string hold = "mousedown right; frame 20; screen; frame 10; screen; mouseup right; ";
             string output = new HostRun().Run(Placed + "equip 0; aim 0 0.5 2; frame 2; screen; press E; frame 3; screen; press Escape; frame 5; "
                 + "mousedown right; frame 9; fills; frame 12; mouseup right; placed; inv; "
                 + "equip bi_studio; aim 0 0 2; frame 2; click; frame 2; equip 0; aim 0 0.5 2; "
@@ -84,7 +85,7 @@ namespace BrandIt.Tests
             Assert.Matches("Fill at \\(850, 774.4, 220, 8\\)[^\n]*\nFill at \\(850, 774.4, [\\d.]+, 8\\)", Printed(output, "fills", "frame 12"));   // the bar and its progress
             Assert.Empty(Printed(output, "placed", "inv"));
             Assert.Contains("Slot 5: bi_studio x1 (Brand Studio)", Printed(output, "inv", "equip bi_studio"));
-            Assert.Contains("Screen: label \"Your inventory is full\"", output);
+            Assert.Contains("Screen: label \"Your inventory is full\"", Printed(output, "frame 10", "mouseup right"));   // still up while the button is held
             Assert.StartsWith("Placed: bi_Placed_bi_studio at (0, 0, 2)", Printed(output.Substring(output.LastIndexOf("> mouseup right")), "placed", "quit"));
         }
 
