@@ -71,10 +71,10 @@ namespace BrandIt.Tests
         [Fact]
         public void DealersSplitBrandedPacksBrandedAndBricksAreBrandedOnlyAtThePlayersPress()
         {
-            string output = new HostRun().Run(Studio + "put 0 20 press; brick; collect press; put 1 20 press; brick npc; collect press; inv; "
+            string output = new HostRun().Run(Studio + "put 0 20 press; brick npc; put 1 20 press; brick; collect press; inv; "
                 + "put 0 1 dealer; split 0; split 0; put 1 1 dealer; split 2; put 5 1 packaging; put 4 20 product; station begin; item wsb_brick");
-            Assert.Contains("> brick\nPressed: OG Kush x1 in wsb_brick", output);
-            Assert.Contains("> brick npc\nPressed: OG Kush x1 in brick", output);
+            Assert.Contains("> brick npc\nPressed: OG Kush x1 in brick, to the output slot", output);
+            Assert.Contains("> brick\nPressed: OG Kush x1 in wsb_brick, to the pockets", output);   // the plain brick holds the output slot
             Assert.Contains("Slot 5: wsb_brick x1", output);
             Assert.Contains("> split 0\nDealer cash $0: OG Kush x4 in wsb_jar\n", output);
             Assert.Contains("Dealer cash $0: OG Kush x3 in wsb_jar, OG Kush x5 in wsb_baggie\n", output);

@@ -167,7 +167,11 @@ namespace Il2CppScheduleOne.ObjectScripts
             }
             if (toOutput) OutputSlot.AddItem(brick, false);
             else inv.AddItemToInventory(brick);
+            Pressed = (brick, toOutput);
         }
+
+        /// <summary>The last brick pressed and whether it went to the output slot (else the pockets), for the host to print.</summary>
+        internal (ProductItemInstance Brick, bool ToOutput) Pressed;
     }
 }
 

@@ -318,6 +318,7 @@ namespace StandIn
             if (press == null || !press.HasSufficientProduct(out ProductItemInstance product)) return false;
             NetworkObject was = press.NPCUserObject;
             press.NPCUserObject = worker != null ? worker.GetComponent<NetworkObject>() : null;
+            press.Pressed = default;
             try { press.CompletePress(product); }
             finally { press.NPCUserObject = was; }
             return true;
