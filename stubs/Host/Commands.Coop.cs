@@ -1,11 +1,12 @@
 // The host's co-op and companion commands: what the other side of a co-op session sends (a
 // partner's brand, a guest's ask, the host's reply, lobby members joining, leaving and publishing
-// member data), what another add-on asks of the shared API, and what this side sent, published,
-// shows and handed the companion mod. README lists them.
+// member data), what another add-on asks of the shared API or registers as a product look, and
+// what this side sent, published, shows and handed the companion mod. README lists them.
 using System;
 using System.Linq;
 using System.Reflection;
 using BrandItMod;
+using S1API.Products;
 using StandIn;
 using UnityEngine;
 
@@ -36,6 +37,12 @@ namespace Host
                     Console.WriteLine("Mirror: " + t.name + " at " + t.position);
             });
             On("addon", a => AddOn());
+            On("look", a => Look(a[0], a[1], a[2], a.Length > 3 && a[3] == "kind"));
+            On("looks", a =>
+            {
+                foreach (var (kind, product, pack, look) in ProductPackagingContentProfileRegistry.All())
+                    Console.WriteLine("Look: " + (kind ? "kind " : "product ") + product + ", pack " + pack + ": " + look);
+            });
             On("companion", a => CompanionState());
         }
 
@@ -50,6 +57,14 @@ namespace Host
             ElleFen.FortifyApi.LogEvent("raid", "Barn", 2, "held");
             Console.WriteLine("Food truck parked: " + ElleFen.FortifyApi.ParkFoodTruck("addon", new Vector3(10f, 0f, -10f), 90f));
             Console.WriteLine("Songs: " + string.Join(", ", ElleFen.FortifyApi.YourSongs.Select(s => s.Name)));
+        }
+
+        /// <summary>Another mod's product look: registered for that product's pack (or, with kind, for that product kind's).</summary>
+        static void Look(string product, string pack, string name, bool kind)
+        {
+            var look = new ProductPackagingContentProfile { Name = name };
+            if (kind) ProductPackagingContentProfileRegistry.RegisterForProductKind("addon", product, pack, look);
+            else ProductPackagingContentProfileRegistry.Register("addon", product, pack, look);
         }
 
         /// <summary>What the companion mod (when loaded) was handed, read from its public state.</summary>

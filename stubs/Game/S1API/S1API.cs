@@ -55,6 +55,13 @@ namespace S1API.Products
         public static void RegisterForProductKind(string ownerId, string productKindOrId, string packagingId, ProductPackagingContentProfile profile)
             => Add(KindRegistrations, ownerId, productKindOrId, packagingId, profile);
 
+        /// <summary>Every registration, per product then per product kind, for the host to print.</summary>
+        internal static IEnumerable<(bool Kind, string Product, string Packaging, string Look)> All()
+        {
+            foreach (var r in Registrations.Values) yield return (false, r.Key.ProductId, r.Key.PackagingId, r.Profile.Name);
+            foreach (var r in KindRegistrations.Values) yield return (true, r.Key.ProductId, r.Key.PackagingId, r.Profile.Name);
+        }
+
         static void Add(Dictionary<Key, Registration> d, string owner, string product, string pack, ProductPackagingContentProfile profile)
         {
             if (string.IsNullOrEmpty(product) || string.IsNullOrEmpty(pack) || profile == null) throw new ArgumentException("product, packaging and profile are required");
