@@ -1,6 +1,7 @@
 // The host's commands: the frames, the save's lifecycle (load, save, menu, quit), and what a
-// player does (keys, typing, the mouse, looking and moving, equipping, buying) or reads (the
-// pockets, the cash, notifications, texts and what the last GUI pass drew). README lists them.
+// player does (keys, typing, the mouse, looking and moving, equipping, buying) or reads (where it
+// stands, the pockets, the cash, notifications, texts and what the last GUI pass drew). README
+// lists them.
 using System;
 using System.Globalization;
 using System.IO;
@@ -112,6 +113,7 @@ namespace Host
 
             On("aim", a => PlayerCamera.Instance.LookAt(V(a, 0)));
             On("goto", a => PlayerMovement.Instance.Teleport(V(a, 0), PlayerMovement.Instance.transform.rotation, false));
+            On("where", a => Console.WriteLine("Player at " + PlacingPoint(PlayerMovement.Instance.transform.position) + " facing " + PlacingNumber(PlayerMovement.Instance.transform.eulerAngles.y)));
             On("equip", a => Equip(a[0]));
             On("buy", a => Buy(a[0], a[1], a.Length > 2 ? int.Parse(a[2]) : 1));
 

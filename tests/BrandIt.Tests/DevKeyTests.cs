@@ -16,7 +16,7 @@ namespace BrandIt.Tests
         [Fact]
         public void CtrlKeysActWhileCtrlIsHeldOrJustLetGoAndOnlyWithDevKeysOn()
         {
-            const string keys = "load slot1; frame 40; hold LeftAlt; press U; frame 1; release LeftAlt; hold LeftControl; press Keypad7; frame 1; release LeftControl; "
+            const string keys = "load slot1; frame 40; hold LeftAlt; press U; frame 1; release LeftAlt; hold LeftControl; press Keypad7; frame 1; where; release LeftControl; "
                 + "frame 5; press Backslash; frame 1; frame 15; press Keypad9; frame 1; put 0 20 press; put 1 20 dealer; put 2 10 dealer; put 3 5 dealer; "
                 + "hold LeftControl; press L; frame 1; press Keypad8; frame 3; release LeftControl; frame 3; inv; screen";
             string on = Run(keys);
@@ -24,6 +24,7 @@ namespace BrandIt.Tests
             Assert.Equal(2, Regex.Matches(on, @"Dev: items given\.").Count);
             Assert.Contains("Slot 5: bi_studio x2", on);
             Assert.Contains("Dev: station 'PackagingStation' packaging [empty] product [empty] output [empty].", on);
+            Assert.Contains("> where\nPlayer at (-2.8, 0.1, 1) facing 270", on);   // at the station's stand point, facing it
             Assert.Contains("Dev: now packaging [wsb_baggie x5] product [ogkush x5 in '']; state CanBegin.", on);
             Assert.Contains("Dev: packed one: output [ogkush x1 in 'wsb_baggie'].", on);
             Assert.Single(Regex.Matches(on, @"Brand It: sending the brand \(1 player\(s\), host\)\."));

@@ -101,10 +101,13 @@ namespace BrandIt.Tests
             Assert.NotEqual(at, chloe.transform.position);
 
             // Another mod's Init gives a prefix; on this shared copy its load, save and leave handlers are there already.
-            FortifyApi.Init(s.Mod, "BrandIt", "Brand It", "chloe_");
+            NPC kyle = World.FindNpc("kyle_cooper");
+            kyle.Avatar._cullingRange = 200f; kyle.Avatar._visibilityRangeSqr = 40000f;   // already drawn further off
+            FortifyApi.Init(s.Mod, "BrandIt", "Brand It", "chloe_", "kyle_");
             GameLifecycle.OnLoadComplete -= FortifyApi.OnLoaded; GameLifecycle.OnSaveStart -= FortifyApi.OnSaving; GameLifecycle.OnPreSceneChange -= FortifyApi.OnLeaving;
             s.Run("wait 2.1");
             Assert.Equal((130f, 16900f, 50f), (chloe.Avatar._cullingRange, chloe.Avatar._visibilityRangeSqr, beth.Avatar._cullingRange));
+            Assert.Equal((200f, 40000f), (kyle.Avatar._cullingRange, kyle.Avatar._visibilityRangeSqr));   // raised only, never lowered
 
             FortifyApi.Pin(chloe.gameObject, true);
             s.Run("menu");
@@ -187,12 +190,14 @@ namespace BrandIt.Tests
         [Fact]
         public void TheItemKitServesAnotherMod()
         {
-            NPC courier = new Courier().gameObject.GetComponent<NPC>();
-            courier.Region = EMapRegion.Downtown;
+            NPC courier = new Courier().gameObject.GetComponent<NPC>(), near = new Courier().gameObject.GetComponent<NPC>();
+            courier.Region = near.Region = EMapRegion.Downtown;
             courier.transform.position = new Vector3(26f, 0f, 2.5f);
-            Locals.Keep(new List<NPC> { courier }, "Other");
+            near.transform.position = new Vector3(17f, 0f, -0.5f);
+            Locals.Keep(new List<NPC> { courier, near }, "Other");
             NPC[] linked = { World.FindNpc("ludwig_meyer"), World.FindNpc("chloe_bowers"), World.FindNpc("kyle_cooper") };   // two nearest, one known
             Assert.Equal(linked, courier.RelationData.Connections.ToArray());
+            Assert.Equal(new[] { World.FindNpc("chloe_bowers"), World.FindNpc("kyle_cooper") }, near.RelationData.Connections.ToArray());   // its two nearest hold one known: no third
             Assert.All(linked, n => Assert.Contains(courier, n.RelationData.Connections.ToArray()));
 
             StorageMenu menu = StorageMenu.Instance;
@@ -228,6 +233,9 @@ namespace BrandIt.Tests
 
             GameObject desk = GltfLoader.LoadEmbedded("BI_Studio.glb", lamp.transform);
             Assert.Equal(new[] { "bi_glb_bi_label", "bi_glb_bi_screen" }, desk.GetComponentInChildren<MeshRenderer>(true).sharedMaterials.Select(m => m.name));
+            Mesh box = desk.GetComponentInChildren<MeshFilter>(true).sharedMesh;   // the file's first corner is (-0.7, 0.76, 0.35), its screen (20, 21, 22), (20, 22, 23)
+            Assert.Equal(new Vector3(-0.7f, 0.76f, -0.35f), box.vertices[0]);   // Z mirrored
+            Assert.Equal(new[] { 20, 22, 21, 20, 23, 22 }, box.GetTriangles(1).ToArray());   // winding flipped
             Assert.Throws<InvalidDataException>(() => GltfLoader.Load(new byte[24], "junk", null));
 
             var made = new List<Placement.Placed>();
