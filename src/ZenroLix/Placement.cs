@@ -431,13 +431,14 @@ public static class Placement
         // PickupHold.Held decides, per object, when the hold counts as complete.
         if (PickupHold.Held(p.Go!)) PickUp(p);
         // The full-pockets hint stays while the button is still held on that item.
-        else if (_full == p) _hint = "Your inventory is full";
+        else if (_full == p) _hint = FullHint;
     }
 
     /// <summary>
     /// The item a completed hold couldn't pick up because the pockets were full.
     /// </summary>
     public static Placed? _full;
+    public const string FullHint = "Your inventory is full";
 
     public static void PickUp(Placed p)
     {
@@ -446,7 +447,7 @@ public static class Placement
         if (inv == null || def == null) return;
         var inst = def.GetDefaultInstance(1);
         // A full inventory leaves the item in place and shows a hint instead.
-        if (!inv.CanItemFitInInventory(inst, 1)) { _hint = "Your inventory is full"; _full = p; return; }
+        if (!inv.CanItemFitInInventory(inst, 1)) { _hint = FullHint; _full = p; return; }
         inv.AddItemToInventory(inst);
         Remove(p);
     }

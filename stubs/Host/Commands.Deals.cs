@@ -23,8 +23,12 @@ namespace Host
             On("put", a => Console.WriteLine("Put " + World.Move(World.Slot(int.Parse(a[0])), Target(a[2]), int.Parse(a[1])) + " in the " + a[2]));
             On("station", a => Station(a.FirstOrDefault() != "begin" ? 0 : a.Length > 1 ? int.Parse(a[1]) : 1));
             On("collect", a => Console.WriteLine("Collected " + World.Collect(a[0] == "press" ? World.Press.OutputSlot : World.Station.OutputSlot)));
-            On("brick", a => Console.WriteLine(!World.PressBrick(null, a.Length > 0 ? World.Dealer : null) ? "Not enough product: " + World.Press.OutputSlot
-                : World.Press.Pressed.Brick == null ? "Nothing pressed: no room for the brick" : "Pressed: " + World.Press.Pressed.Brick + (World.Press.Pressed.ToOutput ? ", to the output slot" : ", to the pockets")));
+            On("brick", a =>
+            {
+                if (!World.PressBrick(null, a.Length > 0 ? World.Dealer : null)) { Console.WriteLine("Not enough product: " + World.Press.OutputSlot); return; }
+                var (brick, toOutput) = World.Press.Pressed;
+                Console.WriteLine(brick == null ? "Nothing pressed: no room for the brick" : "Pressed: " + brick + (toOutput ? ", to the output slot" : ", to the pockets"));
+            });
             On("split", a => { World.Dealer.SplitItemSlot(World.Dealer.ItemSlots[int.Parse(a[0])]); Dealer(); });
             On("dealer", a => Dealer());
         }

@@ -148,6 +148,7 @@ namespace Il2CppScheduleOne.ObjectScripts
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void CompletePress(ProductItemInstance product)
         {
+            Pressed = default;
             PackagingDefinition pack = BrickPackaging;
             if (product == null || pack == null) return;
             int need = Math.Max(1, pack.Quantity);

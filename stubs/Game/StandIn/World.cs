@@ -318,7 +318,6 @@ namespace StandIn
             if (press == null || !press.HasSufficientProduct(out ProductItemInstance product)) return false;
             NetworkObject was = press.NPCUserObject;
             press.NPCUserObject = worker != null ? worker.GetComponent<NetworkObject>() : null;
-            press.Pressed = default;
             try { press.CompletePress(product); }
             finally { press.NPCUserObject = was; }
             return true;
