@@ -2,7 +2,7 @@
  * Holds the shared state and helpers that add-ons reach through one static class. Init registers
  * OnLoaded, OnSaving and OnLeaving with the game's lifecycle events. OnLoaded fills the per-save
  * store and sets DataReady. OnSaving writes the store back, but only on the host and only after a
- * load in this session. OnLeaving empties the store and resets the helpers that Frame drives each
+ * load in this session that could read the file. OnLeaving empties the store and resets the helpers that Frame drives each
  * frame. Calls for Fortify go through PrivonorLink only when Linked, and each is wrapped so an
  * exception is swallowed. Shelters and tree clearings fall back on RainCover and TreeCut when
  * Fortify is absent; the other calls just do nothing.
@@ -288,11 +288,11 @@ namespace ElleFen
                     if (doc?.Data != null) _data = doc.Data;
                 }
                 else if (_file != null) Migrate();
+                _readThisSession = true;
             }
             catch (Exception e) { Log("Couldn't read the save (" + e.Message + "); starting fresh."); }
-            // Both flags are set even after a failed read. The next save then writes whatever the
-            // store holds at that point.
-            _readThisSession = true;
+            // DataReady is set even after a failed read, so the session runs on the empty store;
+            // _readThisSession is not, so no save this session writes that store over the file.
             DataReady = true;
             Log(Linked ? "Linked up with Fortify Your Base " + LinkedVersion + "." : "Running on its own.");
             try
@@ -334,8 +334,9 @@ namespace ElleFen
         /// </summary>
         public static void OnSaving()
         {
-            // A guest never writes, and neither does a session that has not loaded yet. Writing
-            // then would replace the real file with an empty store.
+            // A guest never writes, and neither does a session that has not loaded yet or whose
+            // load couldn't read the file. Writing then would replace the real file with an empty
+            // store.
             if (!DataReady || !_readThisSession || IsGuest) return;
             // BeforeSave runs first so handlers can put their latest values into the store. If a
             // handler throws, the error is logged and the save still goes ahead.

@@ -186,18 +186,20 @@ namespace ElleFen
                     foreach (string key in Watched)
                     {
                         string data = SteamMatchmaking.GetLobbyMemberData(lobby, m, "privonor_rq_" + key);
-                        if (string.IsNullOrEmpty(data)) continue;
+                        string skey = m.m_SteamID + "/" + key;
+                        // Empty member data is recorded as sequence 0 (a guest's numbers start
+                        // above 1), so the member's first request after it counts as new.
+                        if (string.IsNullOrEmpty(data)) { SeenSeq.TryAdd(skey, 0); continue; }
                         int bar = data.IndexOf('|');
                         // The sequence number is the text before the first bar, so the value may
                         // itself contain bars. Data with no bar, or nothing before it, is ignored.
                         if (bar <= 0 || !int.TryParse(data.Substring(0, bar), out int seq)) continue;
-                        string skey = m.m_SteamID + "/" + key;
                         if (SeenSeq.TryGetValue(skey, out int last) && last == seq) continue;
                         bool firstSeen = !SeenSeq.ContainsKey(skey);
                         SeenSeq[skey] = seq;
-                        // The first sequence number seen from a member for a key is only recorded:
-                        // seeing 42|a and then 43|b queues just b. A repeat of the last recorded
-                        // number is skipped.
+                        // The first sequence number seen from a member for a key, with no empty
+                        // poll before it, is only recorded: seeing 42|a and then 43|b queues just
+                        // b. A repeat of the last recorded number is skipped.
                         if (firstSeen) continue;
                         Queue(key, data.Substring(bar + 1));
                     }

@@ -55,10 +55,11 @@ namespace BrandIt.Tests
             Assert.Contains($"{Design} = {Plain}", output);
 
             File.WriteAllText(file, "not json");
-            output = run.Run("load slot1; ask; sent");
+            output = run.Run("load slot1; ask; sent; save");
             Assert.Contains("Couldn't read the save (", output);
             Assert.Contains("starting fresh.", output);
             Assert.Contains($"{Design} = {Plain}", output);
+            Assert.Equal("not json", File.ReadAllText(file));   // the fresh store is not saved over the file it couldn't read
         }
 
         [Fact]
@@ -94,14 +95,15 @@ namespace BrandIt.Tests
         {
             var run = new HostRun();
             const string theirs = "bi_studio;3,0,3;0,0,0,1;1,1,1";
-            string output = run.Run("load slot1; frame 3; buy Dan bi_studio; equip bi_studio; aim 0 0 2; frame 5; click; frame 5; share door open; requests door; "
-                + $"join {Sam} Sam; wait 2; sent; memberdata {Sam} wk_bi__0 {theirs}; memberdata {Sam} wk_bi__n 1|{theirs.Length}; "
-                + $"memberdata {Sam} privonor_rq_door 41|a; wait 1; memberdata {Sam} privonor_rq_door 42|b|c; wait 1; lobby; requests door; requests door; leave {Sam}; wait 1.5; lobby");
+            string output = run.Run("load slot1; frame 3; buy Dan bi_studio; equip bi_studio; aim 0 0 2; frame 5; click; frame 5; share door open; requests door; requests gate; "
+                + $"join {Sam} Sam; memberdata {Sam} privonor_rq_gate 40|z; wait 2; sent; memberdata {Sam} wk_bi__0 {theirs}; memberdata {Sam} wk_bi__n 1|{theirs.Length}; "
+                + $"memberdata {Sam} privonor_rq_door 41|a; memberdata {Sam} privonor_rq_gate 41|y; wait 1; memberdata {Sam} privonor_rq_door 42|b|c; wait 1; lobby; requests door; requests door; requests gate; leave {Sam}; wait 1.5; lobby");
             Assert.Contains("Member data: wk_bi__0 = bi_studio;0,0,2;0,0,0,1;1,1,1", output);
             Assert.Contains("Member data: wk_bi__n = 1|29", output);
             Assert.Contains("Lobby data: privonor_door = open", output);
             Assert.Contains("Mirror: bi_Mirror_bi_studio at (3.00, 0.00, 3.00)", output);
-            Assert.Contains("Requests for door: b|c\n> requests door\nRequests for door: \n", output.Replace("\r", ""));
+            // door's first poll found no request, so its 41 is queued; gate's found 40, which is only recorded
+            Assert.Contains("Requests for door: a, b|c\n> requests door\nRequests for door: \n> requests gate\nRequests for gate: y\n", output.Replace("\r", ""));
             Assert.DoesNotContain("Mirror:", After(output, "> leave"));
         }
 
