@@ -32,13 +32,12 @@ namespace ElleFen
         public static bool Suppressed;
 
         /// <summary>
-        /// Null or blank names return fallback; otherwise the trimmed name matches
-        /// case-insensitively, so " f5 " gives KeyCode.F5, and a numeric string parses as that enum
-        /// value.
+        /// Null, blank and numeric names return fallback; otherwise the trimmed name matches
+        /// case-insensitively, so " f5 " gives KeyCode.F5 ("1" is no key name; Alpha1 is).
         /// </summary>
         public static KeyCode Parse(string name, KeyCode fallback)
         {
-            return !string.IsNullOrWhiteSpace(name) && Enum.TryParse(name.Trim(), true, out KeyCode k) ? k : fallback;
+            return !string.IsNullOrWhiteSpace(name) && !int.TryParse(name, out _) && Enum.TryParse(name.Trim(), true, out KeyCode k) ? k : fallback;
         }
 
         // Suppression and an open text box in another mod both silence these reads.

@@ -133,16 +133,19 @@ public static class CoopMirror
   {
     try
     {
+      // A payload longer than MaxChunks chunks goes out up to its last whole entry that fits, and
+      // that length is the one published, so readers' length check still passes.
+      int len = payload.Length <= MaxChunks * Chunk ? payload.Length : payload.LastIndexOf('~', MaxChunks * Chunk);
       // Ceiling division: a 7001-character payload gives (7001 + 3499) / 3500 = 3 chunks, capped
       // at MaxChunks; an empty payload gives 0.
-      int n = payload.Length == 0 ? 0 : Math.Min(MaxChunks, (payload.Length + Chunk - 1) / Chunk);
+      int n = len == 0 ? 0 : Math.Min(MaxChunks, (len + Chunk - 1) / Chunk);
       for (int i = 0; i < n; i++)
-        SteamMatchmaking.SetLobbyMemberData(lobby, Key + "_" + i, payload.Substring(i * Chunk, Math.Min(Chunk, payload.Length - i * Chunk)));
+        SteamMatchmaking.SetLobbyMemberData(lobby, Key + "_" + i, payload.Substring(i * Chunk, Math.Min(Chunk, len - i * Chunk)));
       for (int i = n; i < _publishedChunks; i++)
         SteamMatchmaking.SetLobbyMemberData(lobby, Key + "_" + i, "");
       // If anything throws before this point, _published stays unchanged, so the next build
       // compares unequal and retries.
-      SteamMatchmaking.SetLobbyMemberData(lobby, Key + "_n", n.ToString(CultureInfo.InvariantCulture) + "|" + payload.Length.ToString(CultureInfo.InvariantCulture));
+      SteamMatchmaking.SetLobbyMemberData(lobby, Key + "_n", n.ToString(CultureInfo.InvariantCulture) + "|" + len.ToString(CultureInfo.InvariantCulture));
       _publishedChunks = n;
       _published = payload;
     }

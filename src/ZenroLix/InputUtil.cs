@@ -26,8 +26,8 @@ namespace ZenroLix
         public static KeyCode Parse(string name, KeyCode fallback)
         {
             // The match ignores case after trimming; for example, " f1 " gives KeyCode.F1, and
-            // blank or unknown names give the fallback.
-            if (!string.IsNullOrWhiteSpace(name) && Enum.TryParse(name.Trim(), true, out KeyCode k)) return k;
+            // blank, unknown or bare numbers ("1" is no key name; Alpha1 is) give the fallback.
+            if (!string.IsNullOrWhiteSpace(name) && !int.TryParse(name, out _) && Enum.TryParse(name.Trim(), true, out KeyCode k)) return k;
             return fallback;
         }
 

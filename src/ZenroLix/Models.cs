@@ -266,9 +266,12 @@ public static class Models
             go.transform.SetParent(root, false);
             go.AddComponent<MeshFilter>().sharedMesh = mesh;
             go.AddComponent<MeshRenderer>().sharedMaterial = mats[kv.Key];
-            // The whole source GameObject is destroyed, along with any collider or other component
-            // it carried.
-            foreach (var mf in kv.Value) UnityEngine.Object.DestroyImmediate(mf.gameObject);
+            // A source with children (a nested part, light or sound) loses only its mesh, so they
+            // stay; any other source GameObject is destroyed whole, along with any collider or
+            // other component it carried.
+            foreach (var mf in kv.Value)
+                if (mf.transform.childCount > 0) { UnityEngine.Object.DestroyImmediate(mf.GetComponent<MeshRenderer>()); UnityEngine.Object.DestroyImmediate(mf); }
+                else UnityEngine.Object.DestroyImmediate(mf.gameObject);
         }
     }
 

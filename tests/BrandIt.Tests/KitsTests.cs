@@ -214,12 +214,14 @@ namespace BrandIt.Tests
 
             GameObject lamp = Models.NewRoot("kit_lamp");
             Models.Box(lamp.transform, new Vector3(0f, 0.5f, 0f), new Vector3(0.4f, 1f, 0.4f), Models.SteelDark);
-            Models.Box(lamp.transform, new Vector3(0f, 1.1f, 0f), new Vector3(0.2f, 0.2f, 0.2f), Models.SteelDark);
+            GameObject top = Models.Box(lamp.transform, new Vector3(0f, 1.1f, 0f), new Vector3(0.2f, 0.2f, 0.2f), Models.SteelDark);
+            Light glow = Models.AddPointLight(top.transform, "Glow", Vector3.up, 2f, 1f, Color.white);
             GameObject rod = Models.Rod(lamp.transform, new Vector3(0f, 1.5f, 0f), 0.05f, 1f, Models.LensWarm);
             Models.Combine(lamp.transform);
             Models.MeshColliders(lamp, "Combined");
             Transform merged = lamp.transform.Find("Combined_bi_steel_dark");
-            Assert.Equal((Models.Root, false, 2, new Vector3(0.1f, 0.5f, 0.1f)), (lamp.transform.parent, lamp.activeInHierarchy, lamp.transform.childCount, rod.transform.localScale));
+            Assert.Equal((Models.Root, false, 3, new Vector3(0.1f, 0.5f, 0.1f)), (lamp.transform.parent, lamp.activeInHierarchy, lamp.transform.childCount, rod.transform.localScale));
+            Assert.True(glow != null && top.GetComponent<MeshFilter>() == null);   // the light under a merged box stays; the box's mesh is merged
             Assert.Null(rod.GetComponent<Collider>());
             Assert.Equal((48, true, true), (merged.GetComponent<MeshFilter>().sharedMesh.vertexCount, merged.GetComponent<MeshCollider>() != null, Models.LedRed.IsKeywordEnabled("_EMISSION")));
             AudioClip hum = Sfx.Create("kit_hum", 4, 1, 8000, false);
