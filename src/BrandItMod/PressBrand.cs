@@ -1,8 +1,8 @@
 /*
  * Makes the brick press use the brand's brick packaging when the local player carries it. The Pre
  * prefix on CompletePress saves the press's packaging in _orig, sets the branded definition and
- * remembers the press in _press; the Post postfix, only for that same press, restores _orig and
- * removes one branded pack from the inventory. These statics carry state from prefix to postfix of
+ * remembers the press in _press; the Post postfix, only for that same press, restores _orig and,
+ * when the press used up product, removes one branded pack from the inventory. These statics carry state from prefix to postfix of
  * one call, so the two work as a pair. The Dev methods find the nearest press, fill it, press it
  * and report counters and slot contents as text.
  */
@@ -30,6 +30,7 @@ namespace BrandItMod
         static PackagingDefinition _orig;
         static BrickPress _press;
         static string _id;
+        static int _units;
         /// <summary>
         /// Counters shown by DevInfo: branded bricks made, and calls seen by each patch.
         /// </summary>
@@ -102,6 +103,7 @@ namespace BrandItMod
                 _orig = __instance.BrickPackaging;
                 _id = br.Def.ID;
                 _press = __instance;
+                _units = Units(__instance);
                 __instance.BrickPackaging = br.Def;
             }
             catch { _press = null; }
@@ -117,6 +119,8 @@ namespace BrandItMod
                 if (_press == null || __instance != _press) return;
                 __instance.BrickPackaging = _orig;
                 _press = null;
+                // A press that found no room for the brick keeps its product and costs no pack.
+                if (Units(__instance) == _units) return;
                 var plr = PlayerSingleton<PlayerInventory>.Instance;
                 // One pack is charged per completed press; _id was captured in Pre so the pack
                 // taken matches the one used.
@@ -125,6 +129,9 @@ namespace BrandItMod
             }
             catch { }
         }
+
+        // The product units in the press's product slots.
+        static int Units(BrickPress p) { int n = 0; foreach (var s in p.ProductSlots) n += s.Quantity; return n; }
 
         public static string DevInfo()
         {

@@ -83,6 +83,12 @@ namespace BrandIt.Tests
             Assert.Contains("[Begin off]\nStation: packaging ACME Brick x1, product Green Crack x20 (loose), output empty", output);
             // the renderer draws nothing visible, so the drawn placeholder stands as the brick's icon
             Assert.Contains("Item wsb_brick: ACME Brick, $20, icon bi_BrickPlaceholder", output);
+
+            // with the output slot and the pockets full nothing is pressed, and no branded brick is used up
+            output = new HostRun().Run(Studio + "put 0 20 press; brick npc; buy hank baggie 1; buy hank jar 1; buy hank largestoragerack 1; put 4 20 press; "
+                + "changecash 4000; buy dan grandfatherclock 2; brick; brick; inv");
+            Assert.Contains("> brick\nNothing pressed: no room for the brick", output);
+            Assert.Contains("Slot 5: wsb_brick x2", output);
         }
     }
 }
