@@ -22,10 +22,12 @@ namespace Host
     {
         static bool s_guest;
 
-        /// <summary>Start options: --guest joins a host's game; --companion LEVEL [--companion-dev] loads the companion mod.</summary>
+        /// <summary>Start options: --guest joins a host's game; --companion LEVEL [--companion-dev] loads the companion mod;
+        /// --input-system makes every UnityEngine.Input read throw, as in a game with the Input System only.</summary>
         static void Options(System.Collections.Generic.List<string> args)
         {
             s_guest = args.Contains("--guest");
+            Engine.LegacyInputThrows = args.Contains("--input-system");
             int at = args.IndexOf("--companion");
             if (at >= 0) Companion(at + 1 < args.Count ? int.Parse(args[at + 1]) : 3, args.Contains("--companion-dev"));
         }

@@ -194,9 +194,9 @@ namespace Il2CppScheduleOne
         static bool Read(ButtonCode b, bool down)
         {
             int mouse = b == ButtonCode.PrimaryClick ? 0 : b == ButtonCode.SecondaryClick ? 1 : b == ButtonCode.TertiaryClick ? 2 : -1;
-            if (mouse >= 0) return down ? Input.GetMouseButtonDown(mouse) : Input.GetMouseButton(mouse);
-            KeyCode k = KeyOf(b);
-            return down ? Input.GetKeyDown(k) : Input.GetKey(k);
+            // The game's own input reads the devices, so it works whether or not the legacy Input class throws.
+            KeyCode k = mouse >= 0 ? KeyCode.Mouse0 + mouse : KeyOf(b);
+            return down ? InputState.Down(k) : InputState.Held(k);
         }
 
         static KeyCode KeyOf(ButtonCode b) => b switch
