@@ -149,10 +149,12 @@ namespace ElleFen
                 Keyboard kb = Keyboard.current;
                 if (kb == null) return null;
                 string n = key.ToString();
-                // Digit, Enter and keypad names differ between the two enums: Alpha3 becomes
-                // Digit3, Return becomes Enter, and Keypad7 becomes Numpad7. Names such as Space
-                // pass through, and a name with no Key match, such as a mouse KeyCode, gives null.
+                // Digit, Enter, keypad and Ctrl names differ between the two enums: Alpha3 becomes
+                // Digit3, Return becomes Enter, Keypad7 becomes Numpad7 and LeftControl LeftCtrl.
+                // Names such as Space pass through, and a name with no Key match, such as a mouse
+                // KeyCode, gives null.
                 if (n.StartsWith("Alpha")) n = "Digit" + n.Substring(5);
+                else if (n.EndsWith("Control")) n = n.Replace("Control", "Ctrl");
                 else if (n == "Return") n = "Enter";
                 else if (n == "KeypadEnter") n = "NumpadEnter";
                 else if (n.StartsWith("Keypad")) n = "Numpad" + n.Substring(6);

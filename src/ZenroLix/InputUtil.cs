@@ -98,9 +98,10 @@ namespace ZenroLix
                 if (kb == null) return null;
                 string n = key.ToString();
                 // Legacy and Input System names differ: Alpha5 becomes Digit5, Keypad7 becomes
-                // Numpad7 and Return becomes Enter; KeypadEnter is tested before the Keypad prefix
-                // so it maps to NumpadEnter.
+                // Numpad7, LeftControl becomes LeftCtrl and Return becomes Enter; KeypadEnter is
+                // tested before the Keypad prefix so it maps to NumpadEnter.
                 if (n.StartsWith("Alpha")) n = "Digit" + n.Substring(5);
+                else if (n.EndsWith("Control")) n = n.Replace("Control", "Ctrl");
                 else if (n == "Return") n = "Enter";
                 else if (n == "KeypadEnter") n = "NumpadEnter";
                 else if (n.StartsWith("Keypad")) n = "Numpad" + n.Substring(6);

@@ -6,11 +6,11 @@ namespace BrandIt.Tests
     /// <summary>The developer keys and the studio's dev buttons, with DevKeys on in the preferences.</summary>
     public class DevKeyTests
     {
-        static string Run(string script, bool devKeys = true)
+        static string Run(string script, bool devKeys = true, params string[] options)
         {
             var run = new HostRun();
             if (devKeys) run.Prefs("[BrandIt]\nDevKeys = true\n");
-            return run.Run(script);
+            return run.Run(script, options);
         }
 
         [Fact]
@@ -35,6 +35,9 @@ namespace BrandIt.Tests
 
             string off = Run(keys, devKeys: false);
             foreach (string line in new[] { "body '", "Dev:", "sending the brand", "wsb_", "BRAND STUDIO" }) Assert.DoesNotContain(line, off);
+
+            // with the Input System only, Ctrl is read off the keyboard device under its own name
+            Assert.Contains("Screen: label \"BRAND STUDIO\"", Run("load slot1; frame 2; hold LeftControl; press Keypad8; frame 2; release LeftControl; frame 3; screen", true, "--input-system"));
         }
 
         [Fact]
