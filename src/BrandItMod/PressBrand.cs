@@ -2,9 +2,9 @@
  * Makes the brick press use the brand's brick packaging when the local player carries it. The Pre
  * prefix on CompletePress saves the press's packaging in _orig, sets the branded definition and
  * remembers the press in _press; the Post postfix, only for that same press, restores _orig and,
- * when the press used up product, removes one branded pack from the inventory. These statics carry state from prefix to postfix of
- * one call, so the two work as a pair. The Dev methods find the nearest press, fill it, press it
- * and report counters and slot contents as text.
+ * when the press used up product, removes one branded pack from the inventory. These statics
+ * carry state from prefix to postfix of one call, so the two work as a pair. The Dev methods find
+ * the nearest press, fill it, press it and report counters and slot contents as text.
  */
 using System;
 using HarmonyLib;

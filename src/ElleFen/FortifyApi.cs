@@ -2,10 +2,10 @@
  * Holds the shared state and helpers that add-ons reach through one static class. Init registers
  * OnLoaded, OnSaving and OnLeaving with the game's lifecycle events. OnLoaded fills the per-save
  * store and sets DataReady. OnSaving writes the store back, but only on the host and only after a
- * load in this session that could read the file. OnLeaving empties the store and resets the helpers that Frame drives each
- * frame. Calls for Fortify go through PrivonorLink only when Linked, and each is wrapped so an
- * exception is swallowed. Shelters and tree clearings fall back on RainCover and TreeCut when
- * Fortify is absent; the other calls just do nothing.
+ * load in this session that could read the file. OnLeaving empties the store and resets the
+ * helpers that Frame drives each frame. Calls for Fortify go through PrivonorLink only when
+ * Linked, and each is wrapped so an exception is swallowed. Shelters and tree clearings fall back
+ * on RainCover and TreeCut when Fortify is absent; the other calls just do nothing.
  */
 using System;
 using System.Collections.Generic;
