@@ -10,10 +10,9 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Text;
 using Il2CppSteamworks;
+using Il2CppScheduleOne.DevUtilities;
+using Il2CppScheduleOne.Networking;
 using UnityEngine;
-using Trim = System.StringSplitOptions;
-using Lobby = Il2CppScheduleOne.Networking.Lobby;
-using Il2CppS1Lobby = Il2CppScheduleOne.DevUtilities.Singleton<Il2CppScheduleOne.Networking.Lobby>;
 
 namespace ZenroLix;
 
@@ -77,7 +76,7 @@ public static class CoopMirror
     lobby = default; members = 0;
     try
     {
-      var l = Il2CppS1Lobby.Instance;
+      var l = Singleton<Lobby>.Instance;
       if (l == null || !l.IsInLobby || l.LobbyID == 0) return false;
       lobby = new CSteamID { m_SteamID = l.LobbyID };
       members = SteamMatchmaking.GetNumLobbyMembers(lobby);
@@ -201,11 +200,11 @@ public static class CoopMirror
     if (string.IsNullOrEmpty(payload)) return;
     // Entries need at least four ';' fields; unknown ids, template-less specs and entries that
     // throw are skipped one at a time.
-    foreach (var part in payload.Split('~', Trim.RemoveEmptyEntries))
+    foreach (var part in payload.Split('~', StringSplitOptions.RemoveEmptyEntries))
     {
       try
       {
-        var bits = part.Split(';', Trim.None);
+        var bits = part.Split(';', StringSplitOptions.None);
         if (bits.Length < 4) continue;
         var spec = Catalog.Get(bits[0]);
         if (spec == null || spec.Template == null) continue;

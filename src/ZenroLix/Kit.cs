@@ -15,7 +15,6 @@ using Il2CppScheduleOne.Product;
 using Il2CppScheduleOne.StationFramework;
 using Il2CppScheduleOne.Storage;
 using Il2CppScheduleOne.UI.Shop;
-using HoldTheFort;
 using MelonLoader;
 
 namespace ZenroLix

@@ -3,6 +3,7 @@
  * missing class pointer, a missing field or any exception gives false.
  */
 using System;
+using System.Reflection;
 using Il2CppInterop.Runtime;
 
 namespace ZenroLix
@@ -19,8 +20,8 @@ namespace ZenroLix
                 IntPtr fi = IL2CPP.GetIl2CppField(klass, field);
                 if (fi == IntPtr.Zero) return false;
                 int attrs = IL2CPP.il2cpp_field_get_flags(fi);
-                return (attrs & 0x10) != 0      // static
-                    && (attrs & 0x40) == 0;     // not a literal
+                return (attrs & (int)FieldAttributes.Static) != 0
+                    && (attrs & (int)FieldAttributes.Literal) == 0;
             }
             catch { return false; }
         }

@@ -3,7 +3,8 @@
  * persist across checks for two seconds before both flags are cleared. PrivonorLink's suppression is
  * lifted too when PrivonorLink is present.
  */
-using ElleFen; // HoldTheFort
+using System.Collections.Generic;
+using ElleFen;
 using Il2CppScheduleOne;
 using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.PlayerScripts;
@@ -49,7 +50,7 @@ namespace ZenroLix
                 if (Time.unscaledTime - _since < 2f) return;
 
                 _since = -1f;
-                System.Collections.Generic.List<string> freed = new System.Collections.Generic.List<string>();
+                List<string> freed = new List<string>();
                 if (typing) { GameInput.IsTyping = false; Keys.Suppressed = false;
                     try { if (PrivonorLink.Present) PrivonorLink.Suppress(false); } catch { } freed.Add("typing"); }
                 // The message is logged for the first five clears only; clearing goes on after
