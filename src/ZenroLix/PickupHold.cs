@@ -89,11 +89,11 @@ public static class PickupHold
     public static void Draw()
     {
         if (!Showing) return;
-        const float wd = 220f;
-        var x = Screen.width * 0.5f - wd * 0.5f;
+        const float width = 220f;
+        var x = Screen.width * 0.5f - width * 0.5f;
         var y = Screen.height * 0.68f + 40f;
-        ElleFen.FortifyApi.UiFill(new Rect(x, y, wd, 8f), new Color(0f, 0f, 0f, 0.6f));
+        ElleFen.FortifyApi.UiFill(new Rect(x, y, width, 8f), new Color(0f, 0f, 0f, 0.6f));
         // The fill width follows progress, so 0.5 fills 110 of the 220 px.
-        ElleFen.FortifyApi.UiFill(new Rect(x, y, wd * Progress, 8f), new Color(1f, 1f, 1f, 0.9f));
+        ElleFen.FortifyApi.UiFill(new Rect(x, y, width * Progress, 8f), new Color(1f, 1f, 1f, 0.9f));
     }
 }

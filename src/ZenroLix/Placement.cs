@@ -228,16 +228,16 @@ public static class Placement
         if (_ghostId != spec.Id) { DestroyGhost(); _rotIndex = 0; _turn = 0f; CreateGhost(spec); }
         // A positive RotateStep marks an item that turns in steps. For wall items without one, the
         // rotate key does nothing.
-        bool wall = spec.RotateStep > 0f;
+        bool stepped = spec.RotateStep > 0f;
         bool precise = ElleFen.FortifyApi.KeyHeld(KeyCode.LeftAlt);
         if (ElleFen.FortifyApi.KeyDown(Kit.RotateKey))
         {
             // Floor turns add 15 degrees with Alt held, otherwise RotateStep or 90. Mathf.Repeat
             // keeps _turn within 0..360, so 345 plus 30 gives 15.
-            if (spec.Kind == PlaceKind.Wall) { if (wall) _rotIndex++; }
-            else _turn = Mathf.Repeat(_turn + (precise ? FineTurn : (wall ? spec.RotateStep : 90f)), 360f);
+            if (spec.Kind == PlaceKind.Wall) { if (stepped) _rotIndex++; }
+            else _turn = Mathf.Repeat(_turn + (precise ? FineTurn : (stepped ? spec.RotateStep : 90f)), 360f);
         }
-        string turnHint = spec.Kind == PlaceKind.Wall ? (wall ? $"    [{Kit.RotateKey}] Rotate" : "")
+        string turnHint = spec.Kind == PlaceKind.Wall ? (stepped ? $"    [{Kit.RotateKey}] Rotate" : "")
             : (precise ? $"    [{Kit.RotateKey}] Turn {FineTurn:0}°" : $"    [{Kit.RotateKey}] Rotate");
 
         if (!Aim(cam, PlaceReach, player, out var hit))
@@ -263,7 +263,7 @@ public static class Placement
             rot = Quaternion.LookRotation(outward, Vector3.up);
             // Rolls about the facing axis by whole steps. The modulo keeps the index within one
             // turn: a 45-degree step gives 8 positions, so index 9 rolls 45 degrees.
-            if (wall) rot *= Quaternion.Euler(0f, 0f, spec.RotateStep * (_rotIndex % Mathf.Max(1, Mathf.RoundToInt(360f / spec.RotateStep))));
+            if (stepped) rot *= Quaternion.Euler(0f, 0f, spec.RotateStep * (_rotIndex % Mathf.Max(1, Mathf.RoundToInt(360f / spec.RotateStep))));
             if (!FitsWall(pos, rot, hit.collider, player, precise)) blocked = precise ? "Doesn't fit here" : "Doesn't fit here (hold Left Alt to fit it in closer)";
         }
         else
@@ -311,8 +311,8 @@ public static class Placement
     public static float GroundY(Vector3 snapped, float fallback, Player player)
     {
         // Casts down 3 units from 1.2 above the point, so it finds surfaces from 1.2 above down to
-        // 1.8 below. The ~4 mask leaves out layer 2.
-        var hits = Physics.RaycastAll(new Ray(snapped + Vector3.up * 1.2f, Vector3.down), 3f, ~4, QueryTriggerInteraction.Ignore);
+        // 1.8 below. The default mask leaves out layer 2, Ignore Raycast.
+        var hits = Physics.RaycastAll(new Ray(snapped + Vector3.up * 1.2f, Vector3.down), 3f, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore);
         float best = float.MaxValue, y = fallback;
         for (int i = 0; i < hits.Length; i++)
         {
@@ -566,10 +566,10 @@ public static class Placement
     public static bool Aim(Camera cam, float reach, Player player, out RaycastHit best)
     {
         best = default;
-        // The ~4 mask leaves out layer 2, where the ghost lives. The player, triggers and property
-        // bounds are filtered in the loop. RefreshIgnored runs here, so the ignore set is at most
-        // five seconds old.
-        var hits = Physics.RaycastAll(new Ray(cam.transform.position, cam.transform.forward), reach, ~4, QueryTriggerInteraction.Ignore);
+        // The default mask leaves out layer 2, where the ghost lives. The player, triggers and
+        // property bounds are filtered in the loop. RefreshIgnored runs here, so the ignore set is
+        // at most five seconds old.
+        var hits = Physics.RaycastAll(new Ray(cam.transform.position, cam.transform.forward), reach, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore);
         float bestDist = float.MaxValue;
         bool found = false;
         RefreshIgnored();
@@ -674,7 +674,7 @@ public static class Placement
         }
         catch { }
         // No bounds at all: roughly the yard around the root, so an item aimed at there still counts.
-        if (best == float.MaxValue) best = Mathf.Max(0f, Vector3.Distance(prop.transform.position, p) - FineTurn);
+        if (best == float.MaxValue) best = Mathf.Max(0f, Vector3.Distance(prop.transform.position, p) - 15f);
         return best;
     }
 
@@ -741,7 +741,7 @@ public static class Placement
         // Any collider in the box blocks except the aimed surface, triggers, property bounds, the
         // player, terrain, and anything under a Player or NPC. The first blocker found is recorded
         // in LastBlocker.
-        var cols = Physics.OverlapBox(center, half, rot, ~4, QueryTriggerInteraction.Ignore);
+        var cols = Physics.OverlapBox(center, half, rot, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore);
         for (int i = 0; i < cols.Length; i++)
         {
             var c = cols[i];

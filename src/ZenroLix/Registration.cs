@@ -114,12 +114,12 @@ namespace ZenroLix
         {
             // Stays null when the rack is missing or has no categories, and then items keep their
             // own categories.
-            Il2CppSystem.Collections.Generic.List<Il2CppScheduleOne.UI.Shop.ShopListing.CategoryInstance> sellerCategories = null;
+            Il2CppSystem.Collections.Generic.List<Il2CppScheduleOne.UI.Shop.ShopListing.CategoryInstance> rackCategories = null;
             try
             {
-                Il2CppScheduleOne.ItemFramework.StorableItemDefinition seller = Registry.GetItem<Il2CppScheduleOne.ItemFramework.StorableItemDefinition>("largestoragerack");
-                if (seller != null && seller.ShopCategories != null && seller.ShopCategories.Count > 0)
-                    sellerCategories = seller.ShopCategories;
+                Il2CppScheduleOne.ItemFramework.StorableItemDefinition rack = Registry.GetItem<Il2CppScheduleOne.ItemFramework.StorableItemDefinition>("largestoragerack");
+                if (rack != null && rack.ShopCategories != null && rack.ShopCategories.Count > 0)
+                    rackCategories = rack.ShopCategories;
             }
             catch { }
 
@@ -133,7 +133,7 @@ namespace ZenroLix
                     if (item == null) continue;
 
                     item.RequiresLevelToPurchase = false;
-                    if (sellerCategories != null) item.ShopCategories = sellerCategories;
+                    if (rackCategories != null) item.ShopCategories = rackCategories;
                     // A missing stored model, or one with no footprint tile pairs, gets the
                     // borrowed model from StoredFallback.
                     if (BadStored(item.StoredItem))
@@ -212,7 +212,7 @@ namespace ZenroLix
             // No target shops means there is nothing to list, so the job is marked done.
             if (stores.Count == 0) { _shopsDone = true; return; }
 
-            int added = 0;
+            int found = 0;
             foreach (string name in stores)
             {
                 Shop shop = null;
@@ -220,7 +220,7 @@ namespace ZenroLix
                 if (shop == null) continue;
                 // Counts shops found, not items added, so a shop whose AddItem throws still counts
                 // as found.
-                added++;
+                found++;
 
                 foreach (ItemSpec spec in Catalog.Items)
                 {
@@ -239,7 +239,7 @@ namespace ZenroLix
             // The job is done when every shop was found, or after more than ten passes if at least
             // one was found. For example, 3 of 4 shops found on pass 11 ends the job, and the
             // fourth shop never gets the items. If no shop is found, passes go on until the 31st.
-            if (added == stores.Count || (added > 0 && _shopAttempts > 10))
+            if (found == stores.Count || (found > 0 && _shopAttempts > 10))
             {
                 _shopsDone = true;
                 Kit.Log?.Msg("For sale at " + string.Join(" and ", stores) + ".");
