@@ -124,13 +124,13 @@ namespace ElleFen
             for (char ch = 'a'; ch <= 'z'; ch++)
             {
                 // The cast yields the letter's own code: 'a' is 97, the value of KeyCode.A.
-                if (RawDown((KeyCode)(97 + (ch - 97)))) sb.Append(shift ? char.ToUpperInvariant(ch) : ch);
+                if (RawDown((KeyCode)ch)) sb.Append(shift ? char.ToUpperInvariant(ch) : ch);
             }
             for (int d = 0; d <= 9; d++)
             {
                 // Alpha0 to Alpha9 are 48 to 57. With shift, the digit indexes the US-layout
                 // symbols, so d = 2 appends '@' and d = 0 appends ')'.
-                if (RawDown((KeyCode)(48 + d))) sb.Append(shift ? ")!@#$%^&*("[d] : (char)(48 + d));
+                if (RawDown(KeyCode.Alpha0 + d)) sb.Append(shift ? ")!@#$%^&*("[d] : (char)('0' + d));
             }
             if (RawDown(KeyCode.Space)) sb.Append(' ');
             if (RawDown(KeyCode.Minus)) sb.Append('-');
@@ -142,7 +142,7 @@ namespace ElleFen
             return sb.ToString();
         }
 
-        public static UnityEngine.InputSystem.Controls.KeyControl Control(KeyCode key)
+        public static KeyControl Control(KeyCode key)
         {
             try
             {
