@@ -10,6 +10,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Text;
 using System.Text.Json;
 using Il2CppFishNet;
 using Il2CppInterop.Runtime.InteropTypes;
@@ -44,7 +45,7 @@ namespace ElleFen
         /// Fallback use key. Init replaces it with the parsed preference, read once there, and
         /// UseKey prefers Fortify's key over it when linked.
         /// </summary>
-        public static UnityEngine.KeyCode _use = KeyCode.E;
+        public static KeyCode _use = KeyCode.E;
         public static MelonLogger.Instance _log;
         public static string _folder;
         public static MelonPreferences_Entry<bool> _devKeys;
@@ -64,7 +65,7 @@ namespace ElleFen
         /// </summary>
         public static int _loadFrame = -1;
         public static bool _loadUp;
-        public static HarmonyLib.Harmony _harmony;
+        public static Harmony _harmony;
         /// <summary>
         /// _loaded is set by OnLoaded and cleared by OnLeaving. It gates InGame and DrawPass.
         /// </summary>
@@ -124,8 +125,8 @@ namespace ElleFen
             {
                 // Clearing _inGame before the checks means a missing LoadManager or an exception
                 // leaves false for the rest of the frame.
-                if (UnityEngine.Time.frameCount == _inGameFrame) return _inGame;
-                _inGameFrame = UnityEngine.Time.frameCount; _inGame = false;
+                if (Time.frameCount == _inGameFrame) return _inGame;
+                _inGameFrame = Time.frameCount; _inGame = false;
                 if (!_loaded) return false;
                 try
                 {
@@ -168,7 +169,7 @@ namespace ElleFen
         /// <summary>
         /// Safe falls back on _use when PrivonorLink.UseKey throws.
         /// </summary>
-        public static UnityEngine.KeyCode UseKey => Linked ? Safe(PrivonorLink.UseKey, _use) : _use;
+        public static KeyCode UseKey => Linked ? Safe(PrivonorLink.UseKey, _use) : _use;
 
         /// <summary>The game's own controls are turned off (you can still walk).</summary>
         public static bool GameKeysOff => _gameKeysOff;
@@ -398,7 +399,7 @@ namespace ElleFen
             if (string.IsNullOrWhiteSpace(savePath)) return null;
             // Trailing separators are trimmed, so "Slot1/" and "Slot1" map to the same file.
             string norm = savePath.TrimEnd('/', '\\');
-            var sb = new System.Text.StringBuilder();
+            var sb = new StringBuilder();
             // Readable part of the name: the last folder, with every character other than a
             // letter, digit, '_' or '-' turned into '_'. For example "Save Game 1" becomes
             // "Save_Game_1".
@@ -630,7 +631,7 @@ namespace ElleFen
         /// </summary>
         public static float HintStack(float height)
         {
-            if (_hintFrame != UnityEngine.Time.frameCount) { _hintFrame = UnityEngine.Time.frameCount; _hintUsed = 0f; return 0f; }
+            if (_hintFrame != Time.frameCount) { _hintFrame = Time.frameCount; _hintUsed = 0f; return 0f; }
             _hintUsed += height;
             return _hintUsed;
         }
@@ -639,8 +640,8 @@ namespace ElleFen
         {
             // Checked at most once per frame, the same way as InGame. An exception counts as no
             // loading screen.
-            if (_loadFrame == UnityEngine.Time.frameCount) return _loadUp;
-            _loadFrame = UnityEngine.Time.frameCount;
+            if (_loadFrame == Time.frameCount) return _loadUp;
+            _loadFrame = Time.frameCount;
             try { var l = Singleton<LoadingScreen>.Instance; _loadUp = l != null && l.IsOpen; }
             catch { _loadUp = false; }
             return _loadUp;
@@ -663,7 +664,7 @@ namespace ElleFen
             try
             {
                 // A null object, or one without an NPC component, is ignored.
-                var n = npc != null ? npc.GetComponent<Il2CppScheduleOne.NPCs.NPC>() : null;
+                var n = npc != null ? npc.GetComponent<NPC>() : null;
                 if (n != null) Pins.Set(n, on);
             }
             catch { }
@@ -683,7 +684,7 @@ namespace ElleFen
         public static float _nextDraw;
 
         /// <summary>Raises an NPC's culling and visibility range to at least 130 metres.</summary>
-        public static void KeepDrawn(Il2CppScheduleOne.NPCs.NPC n)
+        public static void KeepDrawn(NPC n)
         {
             if (n == null) return;
             try

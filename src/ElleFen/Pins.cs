@@ -30,11 +30,11 @@ namespace ElleFen
         /// </summary>
         public static readonly HashSet<IntPtr> Held = new HashSet<IntPtr>();
 
-        public static void Set(NPC nat, bool on)
+        public static void Set(NPC npc, bool on)
         {
             try
             {
-                NPCMovement mv = nat != null ? nat.Movement : null;
+                NPCMovement mv = npc != null ? npc.Movement : null;
                 if (mv == null) return;
                 // Adding twice or removing an unpinned NPC is harmless; an NPC without a Movement
                 // cannot be pinned.
@@ -43,11 +43,11 @@ namespace ElleFen
             catch { }
         }
 
-        public static bool IsHeld(NPC nat)
+        public static bool IsHeld(NPC npc)
         {
             try
             {
-                NPCMovement mv = nat != null ? nat.Movement : null;
+                NPCMovement mv = npc != null ? npc.Movement : null;
                 return mv != null && Held.Contains(mv.Pointer);
             }
             catch { return false; }

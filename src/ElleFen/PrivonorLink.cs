@@ -105,7 +105,7 @@ namespace ElleFen
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static IReadOnlyList<ValueTuple<string, AudioClip>> Songs()
+        public static IReadOnlyList<(string, AudioClip)> Songs()
         {
             return HoldTheFort.FortifyApi.YourSongs;
         }

@@ -7,7 +7,12 @@
  */
 using System;
 using System.Collections.Generic;
+using Il2CppInterop.Runtime.InteropTypes.Arrays;
+using Il2CppScheduleOne.DevUtilities;
+using Il2CppScheduleOne.PlayerScripts;
+using Il2CppScheduleOne.Weather;
 using UnityEngine;
+using UnityEngine.Rendering.Universal;
 using MelonLoader;
 
 // Rain does not stop at a shelter.
@@ -30,8 +35,7 @@ namespace ElleFen
         /// </summary>
         public static readonly List<Renderer> Rain = new List<Renderer>();
         public static readonly List<Renderer> Hidden = new List<Renderer>();
-        public static readonly List<UnityEngine.Rendering.Universal.ScriptableRendererFeature> HiddenFeatures =
-            new List<UnityEngine.Rendering.Universal.ScriptableRendererFeature>();
+        public static readonly List<ScriptableRendererFeature> HiddenFeatures = new List<ScriptableRendererFeature>();
         public static bool _scanned;
         /// <summary>
         /// The last answer that was acted on.
@@ -66,7 +70,7 @@ namespace ElleFen
             Vector3 cam;
             try
             {
-                Il2CppScheduleOne.PlayerScripts.PlayerCamera pc = Il2CppScheduleOne.DevUtilities.PlayerSingleton<Il2CppScheduleOne.PlayerScripts.PlayerCamera>.Instance;
+                PlayerCamera pc = PlayerSingleton<PlayerCamera>.Instance;
                 Transform t = pc != null && pc.Camera != null ? pc.Camera.transform : (Camera.main != null ? Camera.main.transform : null);
                 // Without a camera the current state stays as it is.
                 if (t == null) return;
@@ -94,7 +98,7 @@ namespace ElleFen
                     // collected only after Reset clears it.
                     _scanned = true;
                     HashSet<int> seen = new HashSet<int>();
-                    foreach (Il2CppScheduleOne.Weather.RainController rc in UnityEngine.Object.FindObjectsOfType<Il2CppScheduleOne.Weather.RainController>())
+                    foreach (RainController rc in UnityEngine.Object.FindObjectsOfType<RainController>())
                     {
                         foreach (Renderer r in rc.GetComponentsInChildren<Renderer>(true))
                         {
@@ -108,18 +112,16 @@ namespace ElleFen
                     r.enabled = false;
                     Hidden.Add(r);
                 }
-                UnityEngine.Rendering.Universal.UniversalRenderPipelineAsset asset =
-                    UnityEngine.Rendering.GraphicsSettings.currentRenderPipeline?.TryCast<UnityEngine.Rendering.Universal.UniversalRenderPipelineAsset>();
-                Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<UnityEngine.Rendering.Universal.ScriptableRendererData> list =
-                    asset != null ? asset.m_RendererDataList : null;
+                UniversalRenderPipelineAsset asset = UnityEngine.Rendering.GraphicsSettings.currentRenderPipeline?.TryCast<UniversalRenderPipelineAsset>();
+                Il2CppReferenceArray<ScriptableRendererData> list = asset != null ? asset.m_RendererDataList : null;
                 for (int i = 0; list != null && i < list.Length; i++)
                 {
-                    UnityEngine.Rendering.Universal.ScriptableRendererData d = list[i];
+                    ScriptableRendererData d = list[i];
                     if (d == null || d.rendererFeatures == null) continue;
-                    Il2CppSystem.Collections.Generic.List<UnityEngine.Rendering.Universal.ScriptableRendererFeature>.Enumerator en = d.rendererFeatures.GetEnumerator();
+                    Il2CppSystem.Collections.Generic.List<ScriptableRendererFeature>.Enumerator en = d.rendererFeatures.GetEnumerator();
                     while (en.MoveNext())
                     {
-                        UnityEngine.Rendering.Universal.ScriptableRendererFeature f = en.Current;
+                        ScriptableRendererFeature f = en.Current;
                         if (f == null || !f.isActive) continue;
                         string id = f.name + " " + f.GetIl2CppType().Name;
                         // The feature's name and Il2Cpp type name are searched together, ignoring
@@ -140,7 +142,7 @@ namespace ElleFen
                 if (r != null) r.enabled = true;
             }
             Hidden.Clear();
-            foreach (UnityEngine.Rendering.Universal.ScriptableRendererFeature f in HiddenFeatures)
+            foreach (ScriptableRendererFeature f in HiddenFeatures)
             {
                 try { if (f != null) f.SetActive(true); } catch { }
             }

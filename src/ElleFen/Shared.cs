@@ -11,7 +11,6 @@ using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.Networking;
 using Il2CppSteamworks;
 using UnityEngine;
-using HoldTheFort;
 
 // Shared authority: where players co-author state, the host is the only writer
 // and guests send their intent upstream.
@@ -135,10 +134,10 @@ namespace ElleFen
         {
             // Returns a copy and empties the stored queue; an unknown key gives an empty list.
             List<string> q = new List<string>();
-            if (key != null && Inbox.TryGetValue(key, out List<string> q2))
+            if (key != null && Inbox.TryGetValue(key, out List<string> stored))
             {
-                q.AddRange(q2);
-                q2.Clear();
+                q.AddRange(stored);
+                stored.Clear();
             }
             return q;
         }
@@ -165,7 +164,6 @@ namespace ElleFen
             }
             try
             {
-                int count;
                 foreach (var kv in Local)
                 {
                     if (!Sent.TryGetValue(kv.Key, out string prev) || prev != kv.Value)
@@ -174,7 +172,7 @@ namespace ElleFen
                     }
                 }
                 foreach (string key in Inbox.Keys) Watched.Add(key);
-                count = SteamMatchmaking.GetNumLobbyMembers(lobby);
+                int count = SteamMatchmaking.GetNumLobbyMembers(lobby);
                 ulong my = 0;
                 try { my = SteamUser.GetSteamID().m_SteamID; } catch { }
                 for (int i = 0; i < count; i++)
