@@ -117,7 +117,7 @@ namespace BrandItMod
                 bool fan = Brand.IsFan(npc);
                 float brandedShare = (float)branded / total;
                 // money bonus, in the deal popup if we can get at it
-                float rate = Brand.Rate + (fan ? 0.05f : 0f);
+                float rate = Brand.Rate + (fan ? Brand.FanBonus : 0f);
                 // The bonus scales the contract payment by the branded share, the rate (plus 0.05
                 // for a fan) and BonusMult, rounded, with a floor of 1 when anything was branded;
                 // e.g. payment 300, 2 of 4 units branded, rate 0.1, not a fan, multiplier 1: 300 x
@@ -196,8 +196,7 @@ namespace BrandItMod
                 Money.ChangeCashBalance(p.Amount, true, true);
                 // the notification is ours now - a second fatter popup only
                 // overlapped the game's "DEAL" screen
-                string title = "Brand It";
-                FortifyApi.Notify(title, $"{Brand.DisplayName ?? "Brand"} bonus: +${p.Amount:0}");
+                FortifyApi.Notify("Brand It", $"{Brand.DisplayName ?? "Brand"} bonus: +${p.Amount:0}");
                 if (FortifyApi.DevKeys) Kit.Log?.Msg($"Brand It: paid the brand bonus ${p.Amount:0} directly.");
             }
             catch (Exception e) { Kit.Log?.Warning("Brand It: bonus (" + e.Message + ")."); }

@@ -204,8 +204,8 @@ namespace BrandItMod
             // Trims the name to 18 and the tagline to 26 before publishing the draft. MakeFontTex
             // then rebuilds the lettering samples only if the first nine characters of the name
             // changed.
-            _draft.Name = Design.Clean(_draft.Name, 18);
-            _draft.Tagline = Design.Clean(_draft.Tagline, 26);
+            _draft.Name = Design.Clean(_draft.Name, Design.MaxName);
+            _draft.Tagline = Design.Clean(_draft.Tagline, Design.MaxTagline);
             Brand.SetDesign(_draft);
             MakeFontTex();
         }
@@ -256,7 +256,7 @@ namespace BrandItMod
 
                     string text = _editing == 1 ? _draft.Name : _draft.Tagline;
                     // These limits match the lengths Changed passes to Design.Clean.
-                    int max = _editing == 1 ? 18 : 26;
+                    int max = _editing == 1 ? Design.MaxName : Design.MaxTagline;
                     if (ch == '\b')
                     {
                         // Backspace on empty text is ignored rather than throwing.
@@ -279,8 +279,8 @@ namespace BrandItMod
                 {
                     // Cleans the text right away, so the text box shows what Changed will later
                     // store.
-                    _draft.Name = Design.Clean(_draft.Name, 18);
-                    _draft.Tagline = Design.Clean(_draft.Tagline, 26);
+                    _draft.Name = Design.Clean(_draft.Name, Design.MaxName);
+                    _draft.Tagline = Design.Clean(_draft.Tagline, Design.MaxTagline);
                     // Each keystroke pushes the deadline back, so the label redraws once, 0.3 s
                     // after the last key. For example, keys at 1.0 s and 1.2 s give a single
                     // redraw at 1.5 s.
@@ -498,15 +498,15 @@ namespace BrandItMod
             // For a 1920x1080 screen: min(1, 1) × 1.12 = 1.12. That puts the origin at ((1920 −
             // 1680) / 2, (1080 − 963.2) / 2) = (120, 58.4). The scale is kept between 0.5 and 2.
             _s = Mathf.Clamp(Mathf.Min(Screen.height / 1080f, Screen.width / 1920f) * 1.12f, 0.5f, 2f);
-            _ox = (Screen.width - 1500f * _s) * 0.5f;
-            _oy = (Screen.height - 860f * _s) * 0.5f;
+            _ox = (Screen.width - W * _s) * 0.5f;
+            _oy = (Screen.height - H * _s) * 0.5f;
             // Called every frame, but both calls return at once when nothing has changed.
             MakeFontTex();
             MakeStampTex();
 
-            Ui.Fill(R(0, 0, 1500, 860), Bg);
-            Ui.Frame(R(0, 0, 1500, 860), Accent, Mathf.Max(1f, 2f * _s));
-            Ui.Fill(R(0, 0, 1500, 6), Accent);
+            Ui.Fill(R(0, 0, W, H), Bg);
+            Ui.Frame(R(0, 0, W, H), Accent, Mathf.Max(1f, 2f * _s));
+            Ui.Fill(R(0, 0, W, 6), Accent);
 
             Label(28, 16, 700, 44, "BRAND STUDIO", 32, Color.white);
             Label(28, 58, 980, 22, "Design your label, put it on your packaging, and watch your brand get known.", 15, Sub, bold: false);
@@ -644,7 +644,7 @@ namespace BrandItMod
                     // Swatches are 25 units wide and 28.4 units apart, so they fit in one line
                     // beside the row label.
                     Rect r = R(x + 124 + j * 28.4f, cy + 2, 25, 25);
-                    Ui.Fill(r, C(Palette.All[j].Item2));
+                    Ui.Fill(r, C(Palette.All[j].Color));
                     if (j == idx) Ui.Frame(r, Color.white, Mathf.Max(1f, 3f * _s));
                     else if (Ui.Hover(r)) Ui.Frame(r, new Color(1, 1, 1, 0.5f), Mathf.Max(1f, 1.5f * _s));
                     if (Ui.Click(r))
@@ -844,7 +844,7 @@ namespace BrandItMod
         /// <summary>
         /// Gives the player `n` of an item, in stacks, and returns how many actually fitted.
         /// </summary>
-        public static int Give(global::Il2CppScheduleOne.ItemFramework.ItemDefinition def, int n)
+        public static int Give(ItemDefinition def, int n)
         {
             var inv = PlayerSingleton<PlayerInventory>.Instance;
             if (inv == null || def == null) return 0;

@@ -85,7 +85,7 @@ namespace BrandItMod
                 float best = 9f;
                 foreach (var pl in ZenroLix.Placement.All)
                 {
-                    if (pl?.Go == null || pl.Spec?.Id != "bi_studio") continue;
+                    if (pl?.Go == null || pl.Spec?.Id != BrandCore.StudioId) continue;
                     float d = (pl.Go.transform.position - p.transform.position).sqrMagnitude;
                     if (d < best) { best = d; at = pl.Go.transform.position + Vector3.up * 0.9f; }
                 }
