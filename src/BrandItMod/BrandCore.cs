@@ -242,7 +242,7 @@ namespace BrandItMod
                 Vector3 to = st.transform.position - spot; to.y = 0f;
                 PlayerSingleton<PlayerMovement>.Instance?.Teleport(spot + Vector3.up * 0.1f, Quaternion.LookRotation(to.sqrMagnitude > 0.01f ? to.normalized : Vector3.forward), true);
                 Packs.Made plain = Packs.OfPlain("baggie");
-                ZenroLix.Kit.Log?.Msg("Dev: station '" + st.name + "' packaging [" + cd(st.PackagingSlot) + "] product [" + cd(st.ProductSlot) + "] output [" + cd(st.OutputSlot) + "].");
+                ZenroLix.Kit.Log?.Msg("Dev: station '" + st.name + "' packaging [" + Describe(st.PackagingSlot) + "] product [" + Describe(st.ProductSlot) + "] output [" + Describe(st.OutputSlot) + "].");
 
                 ItemInstance packed = st.PackagingSlot.ItemInstance;
                 // A filled packaging slot is swapped for its own branded twin, and an empty one
@@ -270,10 +270,10 @@ namespace BrandItMod
                 // An unbranded output is cleared so the branded result is not blocked by it.
                 if (dirty != null && !Packs.IsBranded(dirty.PackagingID)) st.OutputSlot.ClearStoredInstance(false);
                 var s0 = st.GetState(PackagingStation.EMode.Package);
-                ZenroLix.Kit.Log?.Msg("Dev: now packaging [" + cd(st.PackagingSlot) + "] product [" + cd(st.ProductSlot) + "]; state " + s0 + ".");
+                ZenroLix.Kit.Log?.Msg("Dev: now packaging [" + Describe(st.PackagingSlot) + "] product [" + Describe(st.ProductSlot) + "]; state " + s0 + ".");
                 // A pack is made only when the station reports it can begin; any other state is
                 // just logged.
-                if (s0 == PackagingStation.EState.CanBegin) { st.PackSingleInstance(); ZenroLix.Kit.Log?.Msg("Dev: packed one: output [" + cd(st.OutputSlot) + "]."); }
+                if (s0 == PackagingStation.EState.CanBegin) { st.PackSingleInstance(); ZenroLix.Kit.Log?.Msg("Dev: packed one: output [" + Describe(st.OutputSlot) + "]."); }
             }
             catch (Exception e) { ZenroLix.Kit.Log?.Warning("Dev pack: " + e.Message); }
         }
@@ -281,9 +281,9 @@ namespace BrandItMod
         /// Formats a slot for the dev log as "empty", or "id xN", adding the packaging id in quotes
         /// for product, e.g. "ogkush x10 in 'baggie'".
         /// </summary>
-        public static string cd(ItemSlot sl)
+        public static string Describe(ItemSlot slot)
         {
-            ItemInstance x = sl?.ItemInstance;
+            ItemInstance x = slot?.ItemInstance;
             if (x == null) return "empty";
             ProductItemInstance pi = x.TryCast<ProductItemInstance>();
             return x.ID + " x" + x.Quantity + (pi != null ? " in '" + pi.PackagingID + "'" : "");

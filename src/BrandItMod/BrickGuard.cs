@@ -152,8 +152,8 @@ namespace BrandItMod
                 // Only CanBegin in package mode is downgraded; a state already blocked for another
                 // reason is left alone.
                 if (__result != PackagingStation.EState.CanBegin || mode != PackagingStation.EMode.Package || __instance == null) return;
-                var st = __instance.PackagingSlot?.ItemInstance;
-                if (st != null && Packs.PlainOf(st.ID) == "brick") __result = PackagingStation.EState.Mismatch;
+                var item = __instance.PackagingSlot?.ItemInstance;
+                if (item != null && Packs.PlainOf(item.ID) == "brick") __result = PackagingStation.EState.Mismatch;
             }
             catch { }
         }

@@ -118,11 +118,11 @@ namespace BrandItMod
                 // The pack id is tried as given, then lower-cased.
                 Packs.Made m = Packs.OfPlain(pack) ?? Packs.OfPlain(pack?.ToLowerInvariant());
                 if (m == null) continue; // not a pack we brand
-                string w = pid + "|" + m.Id;
-                if (have.Contains(w)) continue;
+                string twin = pid + "|" + m.Id;
+                if (have.Contains(twin)) continue;
                 // The "k:" and "p:" prefixes keep product-kind and per-product registrations of
                 // the same pair tracked apart.
-                if (!Done.Add((kind ? "k:" : "p:") + w)) continue;
+                if (!Done.Add((kind ? "k:" : "p:") + twin)) continue;
                 todo.Add((kind, (string)_owner.GetValue(v), pid, m.Id, (ProductPackagingContentProfile)_profile.GetValue(v)));
             }
         }

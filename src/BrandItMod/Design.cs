@@ -43,14 +43,14 @@ namespace BrandItMod
             if (p.Length < 10) return d;
             d.Name = Clean(p[1], MaxName);
             d.Tagline = Clean(p[2], MaxTagline);
-            d.Shape = cq(p[3], LabelArt.Shapes.Length);
+            d.Shape = Wrap(p[3], LabelArt.Shapes.Length);
             // Stamp and Font are wrapped to 0..998 here, not to any real count.
-            d.Stamp = cq(p[4], 999);
-            d.Font = cq(p[5], 999);
-            d.Bg = cq(p[6], Palette.All.Length);
-            d.Ring = cq(p[7], Palette.All.Length);
-            d.Logo = cq(p[8], Palette.All.Length);
-            d.Text = cq(p[9], Palette.All.Length);
+            d.Stamp = Wrap(p[4], 999);
+            d.Font = Wrap(p[5], 999);
+            d.Bg = Wrap(p[6], Palette.All.Length);
+            d.Ring = Wrap(p[7], Palette.All.Length);
+            d.Logo = Wrap(p[8], Palette.All.Length);
+            d.Text = Wrap(p[9], Palette.All.Length);
             return d;
         }
 
@@ -73,7 +73,7 @@ namespace BrandItMod
         public int Text = 3;
 
         // a saved index wrapped into 0..n-1; anything unreadable is 0
-        public static int cq(string x, int n)
+        public static int Wrap(string x, int n)
         {
             int v;
             if (!int.TryParse(x, out v)) return 0;

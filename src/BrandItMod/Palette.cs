@@ -11,9 +11,9 @@ namespace BrandItMod
         /// The double modulo wraps both ways: with 22 entries, Of(-1) gives (-1 % 22 + 22) % 22 =
         /// 21, Tan, and Of(23) gives 1, Charcoal.
         /// </summary>
-        public static Rgb Of(int i) => All[(i % All.Length + All.Length) % All.Length].Item2;
+        public static Rgb Of(int i) => All[(i % All.Length + All.Length) % All.Length].Color;
 
-        public static readonly (string, Rgb)[] All =
+        public static readonly (string Name, Rgb Color)[] All =
         {
             ("Black", new Rgb(0.07f, 0.07f, 0.08f)),
             ("Charcoal", new Rgb(0.22f, 0.22f, 0.24f)),

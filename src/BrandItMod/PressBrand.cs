@@ -182,12 +182,12 @@ namespace BrandItMod
             if (near == null) return "no press";
             // HasSufficientProduct also hands back the product instance that is then passed to
             // CompletePress.
-            if (!near.HasSufficientProduct(out ProductItemInstance reel)) return "not enough product";
+            if (!near.HasSufficientProduct(out ProductItemInstance product)) return "not enough product";
             // Let the prefix act even if an NPC is using the press.
             _devForce = true;
             // The finally clears _devForce even if CompletePress throws, so later NPC presses are
             // not forced.
-            try { near.CompletePress(reel); } finally { _devForce = false; }
+            try { near.CompletePress(product); } finally { _devForce = false; }
             return "pressed; " + DevInfo();
         }
 
@@ -211,12 +211,12 @@ namespace BrandItMod
             var inst = prod.GetDefaultInstance(20);
             // Stores a fresh 20-unit instance of the product in the first product slot.
             near.ProductSlots[0].SetStoredItem(inst, false);
-            var bname = BrandedId();
+            var brandedId = BrandedId();
             var pl = PlayerSingleton<PlayerInventory>.Instance;
             // Branded packs are added only once the brand's packaging exists; before that only the
             // press is filled.
-            if (bname != null && pl != null)
-                pl.AddItemToInventory(Registry.GetItem(bname).GetDefaultInstance(3));
+            if (brandedId != null && pl != null)
+                pl.AddItemToInventory(Registry.GetItem(brandedId).GetDefaultInstance(3));
             return "setup; " + DevInfo();
         }
     }

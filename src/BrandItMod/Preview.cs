@@ -108,7 +108,7 @@ namespace BrandItMod
             {
                 _shown = new GameObject("bi_PreviewPacks");
                 _shown.transform.SetParent(_rig.transform, false);
-                var packs = new List<(GameObject, Bounds)>();
+                var packs = new List<(GameObject Holder, Bounds Box)>();
                 foreach (string kind in new[] { "baggie", "jar" })
                 {
                     var made = Packs.OfPlain(kind);
@@ -132,7 +132,7 @@ namespace BrandItMod
                 // and 0.08, width = 0.24, so the baggie is centred at -0.07 and the jar at 0.05.
                 float gap = 0.03f;
                 float width = 0f;
-                foreach (var pack in packs) width += pack.Item2.size.x + gap;
+                foreach (var pack in packs) width += pack.Box.size.x + gap;
                 float x = -width / 2f;
                 float tall = 0.05f;
                 foreach (var (holder, bounds) in packs)
